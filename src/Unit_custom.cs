@@ -333,7 +333,7 @@ public class unit_custom : MonoBehaviour
     /// <summary>
     /// When none is set, "none" comes first, so the list holds one more entry than objs.
     /// </summary>
-    protected string[] get_mesh_vals(Renderer[] objs, bool none)
+    protected string[] get_mesh_vals(Renderer[] objs, bool none = false)
     {
         int length = objs.Length;
         if (none) length++;
@@ -348,7 +348,7 @@ public class unit_custom : MonoBehaviour
 
         return vals;
     }
-    protected string[] get_obj_vals(GameObject[] objs, bool none)
+    protected string[] get_obj_vals(GameObject[] objs, bool none = false)
     {
         int length = objs.Length;
         if (none) length++;

@@ -40,12 +40,12 @@ public class vars : MonoBehaviour
         cash(0);
         gold(0);
 
-        booster("booster.duplicator", 0);
-        booster("booster.medibomber", 0);
-        booster("booster.terminator", 0);
-        booster("booster.exterminator", 0);
-        booster("booster.groundster", 0);
-        booster("booster.snatcher", 0);
+        booster("duplicator", 0);
+        booster("medibomber", 0);
+        booster("terminator", 0);
+        booster("exterminator", 0);
+        booster("groundster", 0);
+        booster("snatcher", 0);
 
         //unmark herited
         app.hero.GetDefaultHeroData(true);
@@ -494,7 +494,7 @@ public class vars : MonoBehaviour
     }
 
     /// <summary>
-    /// Always writes, even when unchanged. An empty string clears without showing anything.
+    /// Always writes, even when unchanged; shows the arrival only when set_message. An empty string clears without showing anything.
     /// </summary>
     public static string message(string val = null, bool set_message = true)
     {
@@ -503,7 +503,7 @@ public class vars : MonoBehaviour
             PlayerPrefsSecure.SetString("message", val);
             PlayerPrefsSecure.Save();
 
-            if (!string.IsNullOrEmpty(val))
+            if (set_message && !string.IsNullOrEmpty(val))
             {
                 app.ui.message.SetMessage(app.started);
             }
@@ -559,7 +559,7 @@ public class vars : MonoBehaviour
         return difficulty_count;
     }
     /// <summary>
-    /// Returns whole minutes since the stored timestamp. The first call stamps now and so returns
+    /// Returns whole seconds since the stored timestamp. The first call stamps now and so returns
     /// 0.
     /// </summary>
     public static int difficulty_pass(bool update = false)
@@ -579,7 +579,7 @@ public class vars : MonoBehaviour
             PlayerPrefsSecure.Save();
         }
 
-        return (int)(vars.datetime() - vars.datetime(difficulty_pass)).TotalMinutes;
+        return (int)(vars.datetime() - vars.datetime(difficulty_pass)).TotalSeconds;
     }
 
     public static string baseurl(string val = null)

@@ -846,12 +846,13 @@ public class app : MonoBehaviour
         Debug.Log("app_reset");
         vars.clear();
         cache.clear();
+        vars.bundle("");
         app_reload();
     }
     public void app_reload(bool apptoken_changed = false)
     {
         Debug.Log("app_reload");
-        StartCoroutine(app_reload_coroutine());
+        StartCoroutine(app_reload_coroutine(apptoken_changed));
     }
 
     /// <summary>

@@ -206,9 +206,9 @@ public class game_battle : MonoBehaviour
     private IEnumerator button_other_clicked_routine()
     {
         // The other-opponent button waits a random 5–25 s, then starts a computer game unless the
-        // battle has already stopped.
+        // battle has already stopped or the friend has joined.
         yield return new WaitForSeconds(UnityEngine.Random.Range(5f, 25f));
-		if (stopped) { yield break; }
+		if (stopped || room_ready) { yield break; }
         start_with_ai();
 	}
 
@@ -318,6 +318,10 @@ public class game_battle : MonoBehaviour
         {
             Debug.Log("Socket exception: " + socketException);
         }
+        catch (Exception closed) when (closed is System.IO.IOException || closed is ObjectDisposedException || closed is InvalidOperationException)
+        {
+            Debug.Log("Socket closed: " + closed.Message);
+        }
 		
 		
 		// listened stays false when the connection throws before a stream is opened. tcp_fail then
@@ -356,7 +360,7 @@ public class game_battle : MonoBehaviour
 
         if (tcp_thread != null)
         {
-            tcp_thread.Abort();
+            tcp_thread = null; // Thread.Abort is not supported on .NET: the closed socket ends the listener.
         }
     }
 	
@@ -415,10 +419,10 @@ public class game_battle : MonoBehaviour
         }
 		else if (!online && tcp_connected)
 		{	
-		    // A link lost after connecting stops the battle without switching to the computer.
+		    // A link lost after connecting: the computer takes over once the room is ready, else the connection failed.
 		    tcp_connected = false;
         	disconnect_from_server();
-        	stopped = true;
+        	if (room_ready) { switch_to_ai(); } else { tcp_fail = true; }
         	return;
 		}
 		

@@ -49,7 +49,7 @@ public class game_cache_file
 	{
 		byte[] bytes = File.ReadAllBytes(path);
 		var texture = new Texture2D(2, 2);
-		texture.LoadImage(bytes, true);
+		texture.LoadImage(bytes);
 		return texture;
 	}
 	

@@ -692,7 +692,7 @@ public class game_level : MonoBehaviour {
         // when the local player starts round 6.
         if (player == local_player && level_rounds_limit > 0 && (level_rounds_limit - player.current_round + 1) <= 0) {
             yield return new WaitForSeconds(0.5f);
-            log.add(GetLocalPlayer(), "player.lose", 0, 0, "LevelRoundsLimit");
+            log.add(local_player, "player.lose", 0, 0, "LevelRoundsLimit");
             yield break;
         }
 
@@ -700,13 +700,13 @@ public class game_level : MonoBehaviour {
             yield return new WaitForSeconds(0.5f);
             Debug.Log("MissionFailed - " + local_player.title);
             Debug.Log(local_player.isMissionFailedReason());
-            log.add(GetLocalPlayer(), "player.lose", 0, 0, "LevelMissionFailed");
+            log.add(local_player, "player.lose", 0, 0, "LevelMissionFailed");
             yield break;
         }
 
         if (local_player.isMissionCompleted()) {
             yield return new WaitForSeconds(0.5f);
-            log.add(GetLocalPlayer(), "player.win", 0, 0, "LevelMissionCompleted");
+            log.add(local_player, "player.win", 0, 0, "LevelMissionCompleted");
             yield break;
         }
 
@@ -1280,9 +1280,9 @@ public class game_level : MonoBehaviour {
             cam.Focus(entity.tile.transform.position, 0.5f, true, false);
             float delay = 0.5f;
             yield return new WaitForSeconds(delay);
-            // An attack play whose move tile equals its target index is logged as a
+            // An attack play whose move tile is the unit's own tile is logged as a
             // fire-without-moving.
-            if ((int) play["idx"] == (int) play["weapon_idx"]) {
+            if ((int) play["idx"] == get_idx(entity.tile)) {
                 play_entity_turn(entity, -1, (int) play["weapon_idx"]);
             } else {
                 play_entity_turn(entity, (int) play["idx"], (int) play["weapon_idx"]);
@@ -4364,7 +4364,7 @@ public class game_level : MonoBehaviour {
         }
     }
 
-    Dictionary<int, int> get_booster_idx(int select_type, int team) {
+    public Dictionary<int, int> get_booster_idx(int select_type, int team) {
         Dictionary<int, int> result = new Dictionary<int, int>();
         if (select_type == (int) game_booster.select_type.all_grids) {
             for (int x = 0; x < level_tiles.Length; x++) {

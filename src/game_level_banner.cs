@@ -34,7 +34,7 @@ public class game_level_banner: MonoBehaviour
 
         //loop through the cached levels
         string container_code = "challenge";
-        ArrayList items = app.bundle.get_container_items(container_code);
+        List<Hashtable> items = app.bundle.get_container_items(container_code);
         foreach (Hashtable item in items) {
             string id = item.ContainsKey("id") ? item["id"].ToString() : "";
 

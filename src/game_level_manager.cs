@@ -52,7 +52,7 @@ public class game_level_manager : MonoBehaviour {
 		categories = new List<game_level_category>();
 		items = new List<game_level_item>();
 
-		ArrayList category_rows = app.bundle.get_container_categories(container_code);
+		List<Hashtable> category_rows = app.bundle.get_container_categories(container_code);
 
 		foreach (Hashtable row in category_rows) {
 			string code = row["code"].ToString();
@@ -91,7 +91,7 @@ public class game_level_manager : MonoBehaviour {
 	/// </summary>
 	private bool multiplayer_have_levels() {
 
-		ArrayList items = app.bundle.get_container_items("arena");
+		List<Hashtable> items = app.bundle.get_container_items("arena");
 
 		foreach (Hashtable row in items) {
 
@@ -142,7 +142,7 @@ public class game_level_manager : MonoBehaviour {
 
 		foreach (game_level_category category in categories) {
 
-			ArrayList items = app.bundle.get_category_items(category.category_code);
+			List<Hashtable> items = app.bundle.get_category_items(category.category_code);
 
 			foreach (Hashtable row in items) {
 
@@ -236,7 +236,7 @@ public class game_level_manager : MonoBehaviour {
 	public void set_category_story(string categoryName, int scroll_to_no = -1) {
 		level_container_title.text = app.bundle.get_category_title(categoryName);
 
-		ArrayList items = app.bundle.get_category_items(categoryName);
+		List<Hashtable> items = app.bundle.get_category_items(categoryName);
 
 		RectTransform scroll_transform = null;
 
@@ -314,7 +314,7 @@ public class game_level_manager : MonoBehaviour {
 	public void set_category_challenge(string scroll_to_level_id = null) {
 		level_container_title.text = "WEEKLY CHALLENGES";
 
-		ArrayList items = app.bundle.get_container_items("challenge");
+		List<Hashtable> items = app.bundle.get_container_items("challenge");
 
 		RectTransform scroll_transform = null;
 
@@ -407,7 +407,7 @@ public class game_level_manager : MonoBehaviour {
 	public void set_category_arena() {
 		level_container_title.text = "MULTIPLAYER ONLINE BATTLE ARENA";
 
-		ArrayList items = app.bundle.get_container_items("arena");
+		List<Hashtable> items = app.bundle.get_container_items("arena");
 
 		foreach (Hashtable row in items) {
 

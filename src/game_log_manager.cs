@@ -143,7 +143,7 @@ public class game_log_manager : MonoBehaviour {
 	/// Random.Range with integers excludes 101. The value is stored in the log so every client
 	/// replays the same roll.
 	/// </summary>
-	public void add(game_player player, string action, int source, int target, string text) {
+	public void add(game_player player, string action, int source, int target, string text = "") {
 		
 		game_log log = new game_log() {
 			created = vars.servertime(),

@@ -289,7 +289,7 @@ public class game_message : MonoBehaviour
         // Turns stored escape sequences such as \n into real characters before app.replace_params
         // runs on the text.
         body = Regex.Unescape(body);
-        body = app.replace_params(body);
+        body = app.replace_params(body, false);
         message_body.text = body;
         if (!string.IsNullOrEmpty(body))
         {
@@ -540,6 +540,7 @@ public class game_message : MonoBehaviour
             Hide();
             vars.message("");
             ClearMessage();
+            return;
         }
 
         string action = helper.json_string(current_message, "action");

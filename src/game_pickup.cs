@@ -126,7 +126,7 @@ public class game_pickup : MonoBehaviour
         elevate_y = pow * elevate_height;
     }
 
-    public void Take(float delay)
+    public void Take(float delay = 0)
     {
         if (!alive)
         {

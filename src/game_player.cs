@@ -550,9 +550,8 @@ public class game_player
 		if (this.seconds_per_round >= 0f) {this.clock_round_active = true;}
 		this.round_start = Time.realtimeSinceStartup;
 
-		// This assigns the same list, not a copy. The sort below reorders entities itself, and any
-		// later sort of entities changes the order get_next_ready_entity_after walks.
-		this.orderd_by_round_start_position = this.entities;
+		// A copy, so that later sorts of entities leave the order get_next_ready_entity_after walks.
+		this.orderd_by_round_start_position = new List<game_entity>(this.entities);
 		// sort by distance of the entity to the position where round started
 		this.orderd_by_round_start_position.Sort((p1,p2)=>Vector3.Distance(p1.transform.position, this.round_start_position).CompareTo(Vector3.Distance(p2.transform.position, this.round_start_position)));
 

@@ -126,7 +126,7 @@ public class game_product_item : MonoBehaviour
 			StopCoroutine (update_image_coroutine);
 		}
 
-		StartCoroutine (update_image ());
+		update_image_coroutine = StartCoroutine (update_image ());
 	}
 	private IEnumerator update_image()
 	{

@@ -1,0 +1,382 @@
+// The start's scene set-ups: what Unity's scenes and prefabs hold for the game, built as GameObjects with
+// blank art (the engine's fill call gives every still-empty field of Unity's own types a blank object).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Boomlagoon.JSON;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+public static class Scenes
+{
+    public static string DataDir;
+
+    /// <summary>
+    /// Settings (server address, PlayerPrefs folder, data folder) and every scene's set-up.
+    /// </summary>
+    public static void Setup(string server, string prefs, string data)
+    {
+        DataDir = data;
+        Directory.CreateDirectory(prefs);
+        Engine.PersistentDataPath = prefs;
+        Engine.HostMap["game.example"] = server;
+        Engine.HostMap["games.example"] = server;
+        Engine.RegisterScene("scene_splash", () => new GameObject("splash").AddComponent<game_splash>());
+        Engine.RegisterScene("scene_app", App);
+        Engine.RegisterScene("scene_main", () => new GameObject("main").AddComponent<game_main>());
+        Engine.RegisterScene("scene_level", () => { });
+        Engine.RegisterScene("scene_editor", Editor);
+        Engine.RegisterScene("scene_greenroom", GreenRoom);
+        Engine.RegisterScene("scene_trailer", Trailer);
+        Engine.RegisterScene("scene_testwww", () => new GameObject("testwww").AddComponent<testwww>());
+    }
+
+    /// <summary>
+    /// scene_editor: every unit with a row (a Text and a Dropdown) per prop key.
+    /// </summary>
+    static void Editor()
+    {
+        var root = new GameObject("editor");
+        root.SetActive(false);
+        var e = root.AddComponent<game_editor>();
+        e.units_container = Child(root.transform, "units");
+        e.units = Units.Select(u => Unit(e.units_container, u.Key, u.Value).GetComponent<unit_custom>()).ToArray();
+        e.units2 = new unit_custom[0];
+        e.units_ddl = Add<Dropdown>(root.transform, "units_ddl");
+        e.props = Enumerable.Range(0, 12).Select(i => { var row = Go(root.transform, "props/prop" + i); Add<Text>(row.transform, "Text"); Add<Dropdown>(row.transform, "Dropdown"); return row; }).ToArray();
+        Engine.Fill(root);
+        root.SetActive(true);
+    }
+
+    /// <summary>
+    /// scene_greenroom: the green room's cameras and actors.
+    /// </summary>
+    static void GreenRoom()
+    {
+        var root = new GameObject("greenroom");
+        root.SetActive(false);
+        var g = root.AddComponent<green_room>();
+        g.actors = new[] { ("Soldier", "HeadUnequipped_black_BodyUnequipped_blue_none_Handgun"), ("Militia", ""), ("ZombieMale", "") }
+            .Select(a => new green_room.green_room_actor { entity = Unit(root.transform, a.Item1, Units[a.Item1]), props = a.Item2 }).ToArray();
+        Engine.Fill(root);
+        root.SetActive(true);
+    }
+
+    /// <summary>
+    /// scene_trailer: the trailer's clips and actors.
+    /// </summary>
+    static void Trailer()
+    {
+        var root = new GameObject("trailer");
+        root.SetActive(false);
+        root.AddComponent<trailer_fade>();
+        var t = root.AddComponent<trailer_video>();
+        t.actor1 = Unit(root.transform, "Soldier", Units["Soldier"]);
+        t.actor2 = Unit(root.transform, "Soldier2", Units["Soldier"]);
+        t.videos = Enumerable.Range(1, 3).Select(i => new trailer_video.trailer_video_source {
+            player = Clip(root.transform, "clip" + i), delay = 0.5f, start = 0, duration = 1 }).ToArray();
+        Engine.Fill(root);
+        root.SetActive(true);
+    }
+
+    // A child GameObject under parent (a path "a/b" makes each step), with T on the last one.
+    static T Add<T>(Transform parent, string path) where T : Component
+    {
+        var t = Child(parent, path);
+        return t.GetComponent<T>() ?? t.gameObject.AddComponent<T>();
+    }
+
+    static Transform Child(Transform parent, string path)
+    {
+        foreach (var name in path.Split('/'))
+        {
+            var found = parent == null ? null : parent.Find(name);
+            if (found == null)
+            {
+                found = new GameObject(name).transform;
+                if (parent != null) found.SetParent(parent, false);
+            }
+            parent = found;
+        }
+        return parent;
+    }
+
+    static GameObject Go(Transform parent, string path) => Child(parent, path).gameObject;
+
+    /// <summary>
+    /// scene_app: the app object and all it holds, kept across scenes by app.Awake.
+    /// </summary>
+    static void App()
+    {
+        var root = new GameObject("app");
+        root.SetActive(false);
+        var r = root.transform;
+        var a = root.AddComponent<app>();
+        root.AddComponent<game_cache>();
+        var ui = root.AddComponent<game_ui>();
+        root.AddComponent<game_iap>();
+        var bundle = root.AddComponent<game_bundle>();
+        root.AddComponent<game_hero>();
+        root.AddComponent<game_facebook>();
+        root.AddComponent<game_remote_log>();
+        bundle.LocalBundle = new TextAsset(Server.Bundle.Pack(Path.Combine(DataDir, "bundle.json")));
+        Add<EventSystem>(r, "EventSystem");
+
+        // prefabs and templates: assets, not shown
+        var prefabs = Go(r, "prefabs");
+        prefabs.SetActive(false);
+        var p = prefabs.transform;
+        var value = Add<game_product_value>(p, "product_value").gameObject;
+        value.AddComponent<Billboard>();
+
+        var cam = Add<game_camera>(r, "GameCamera");
+        cam.CameraPlayer = Add<Camera>(cam.transform, "CameraPlayer");
+        cam.CameraPlayer.gameObject.tag = "MainCamera";
+        a.GameCamera = cam;
+        a.audioRef = Add<game_audio_manager>(r, "audio");
+        a.screenshootRef = Screenshot(r, p);
+        a.prefab_level = Level(p, value);
+        a.AdminLogObject = Go(r, "GameCanvas/AdminLog");
+        a.AdminLogText = Add<Text>(a.AdminLogObject.transform, "Text");
+
+        // the canvas and its panels
+        var canvas = Add<Canvas>(r, "GameCanvas").transform;
+        ui.GameCanvas = canvas.gameObject;
+        ui.LobbyContainer = Go(canvas, "LobbyContainer");
+        ui.LobbyPanel = Go(canvas, "LobbyContainer/LobbyPanel");
+        var lobby = ui.LobbyPanel.transform;
+
+        ui.store = Add<game_store>(canvas, "store");
+        ui.store.category_template = Add<game_product_category>(p, "store_category").gameObject;
+        var item = Add<game_product_item>(p, "store_item");
+        item.product_value_prefab = value;
+        ui.store.item_template = item.gameObject;
+
+        ui.miniloader = Add<game_ui_miniloader>(canvas, "miniloader");
+        ui.minierror = Add<game_ui_minierror>(canvas, "minierror");
+        ui.mainmenu = Add<game_ui_mainmenu>(canvas, "mainmenu");
+        ui.login = Add<game_ui_login>(canvas, "login");
+        ui.loader = Add<game_ui_loader>(canvas, "loader");
+        ui.matching = Add<game_ui_matching>(canvas, "matching");
+        ui.friends = Add<game_ui_friends_popup>(canvas, "friends");
+        var friend = Add<game_ui_friends_item>(p, "friend_item");
+        friend.manager = ui.friends;
+        ui.friends.item_template = friend.gameObject;
+
+        ui.chat = Add<game_ui_chat>(canvas, "chat");
+        var chat_item = Add<game_ui_chat_item>(p, "chat_item");
+        chat_item.manager = ui.chat;
+        ui.chat.ItemTemplate = chat_item.gameObject;
+
+        ui.product_window = Add<game_product_window>(canvas, "product_window");
+        ui.product_window.product_value_prefab = value;
+        ui.product_banners = Add<game_product_banner>(lobby, "product_banners");
+        ui.product_banners.banner = Add<game_product_banner_item>(ui.product_banners.transform, "banner");
+        ui.level_banners = Add<game_level_banner>(lobby, "level_banners");
+        ui.level_banners.banner = Add<game_level_banner_item>(ui.level_banners.transform, "banner");
+
+        ui.daily_bouns = Add<game_daily_bouns>(canvas, "daily_bouns");
+        var day = Add<game_daily_bouns_item>(p, "day_item");
+        day.product_value_prefab = value;
+        ui.daily_bouns.item_template = day.gameObject;
+
+        ui.spin_the_wheel = Add<game_spin_the_wheel>(canvas, "spin_the_wheel");
+        var slice = Add<game_spin_the_wheel_item>(p, "wheel_slice");
+        slice.product_value_prefab = value;
+        ui.spin_the_wheel.slice_template = slice.gameObject;
+
+        var levels = ui.level_manager = Add<game_level_manager>(lobby, "level_manager");
+        levels.template_category = Add<game_level_category>(p, "level_category");
+        levels.template_item = Add<game_level_item>(p, "level_item");
+        levels.arena = Add<game_level_category>(levels.transform, "categories/arena");
+        levels.arena.container_code = "arena";
+        levels.challenge = Add<game_level_category>(levels.transform, "categories/challenge");
+        levels.challenge.container_code = "challenge";
+        levels.categories_container = levels.arena.transform.parent.gameObject;
+
+        ui.level_dialog = Add<game_level_dialog>(canvas, "level_dialog");
+        ui.level_dialog.product_value_prefab = value;
+        ui.message = Add<game_message>(canvas, "message");
+
+        ui.counter_cash = Add<game_ui_counter>(lobby, "counter_cash");
+        ui.counter_gold = Add<game_ui_counter>(lobby, "counter_gold");
+        ui.counter_stars = Add<game_ui_counter>(lobby, "counter_stars");
+        Boosters(ui, Child(canvas, "boosters"));
+
+        ui.PopupMissionObjectives = Add<CanvasGroup>(canvas, "PopupMissionObjectives");
+        var rule = Add<game_vals>(ui.PopupMissionObjectives.transform, "container/Content/ViewPort/Content/RuleTemplate").transform;
+        Add<Text>(rule, "Text");
+        Add<Image>(rule, "Preview");
+        Go(rule, "completed");
+        Go(rule, "kill_all");
+        ui.PopupEntityProfile = Add<CanvasGroup>(canvas, "PopupEntityProfile");
+        var profile = ui.PopupEntityProfile.transform;
+        foreach (var i in new[] { "Character Preview/image_entity", "Character Preview/image_outline" })
+            Add<Image>(profile, "container/Content/" + i);
+        foreach (var t in new[] { "text_player_name", "text_entity_name", "text_weapon_name", "Stats Entity/Stat Grid/Stat 1/text_health",
+            "Stats Entity/Stat Grid/Stat 3/text_speed", "Stats Entity/Stat Grid/Stat 4/text_attck_speed", "Stats Weapon/Stat Grid/Stat 1/text_weapon_range",
+            "Stats Weapon/Stat Grid/Stat 2/text_weapon_force", "Stats Weapon/Stat Grid/Stat 3/text_weapon_radius" })
+            Add<Text>(profile, "container/Content/" + t);
+
+        Engine.Fill(root);
+        root.SetActive(true);
+    }
+
+    static UnityEngine.Video.VideoPlayer Clip(Transform parent, string name)
+    {
+        var v = Add<UnityEngine.Video.VideoPlayer>(parent, name);
+        v.clip = new UnityEngine.Video.VideoClip { length = 2 };
+        return v;
+    }
+
+    /// <summary>
+    /// The six booster buttons, with what each effect needs.
+    /// </summary>
+    static void Boosters(game_ui ui, Transform parent)
+    {
+        foreach (var (name, select) in new[] {
+            ("duplicator", game_booster.select_type.only_with_entity), ("medibomber", game_booster.select_type.all_grids),
+            ("terminator", game_booster.select_type.only_with_entity), ("exterminator", game_booster.select_type.all_grids),
+            ("groundster", game_booster.select_type.only_without_entity), ("snatcher", game_booster.select_type.only_with_entity) })
+        {
+            var b = Add<game_booster>(parent, name);
+            b.booster_name = name;
+            b.tile_select = (int)select;
+            ui.boosters.Add(b);
+        }
+    }
+
+    /// <summary>
+    /// game_screenshoot with its cameras and the models it finds by name.
+    /// </summary>
+    static game_screenshoot Screenshot(Transform r, Transform prefabs)
+    {
+        var s = Add<game_screenshoot>(r, "screenshot");
+        var t = s.transform;
+        s.entites = Units.Select(u => Unit(t, u.Key, u.Value)).ToArray();
+        s.pickups = Pickups.Select(n => Pickup(t, n)).ToArray();
+        s.models = Weapons.Select(n => Weapon(t, n).gameObject).ToArray();
+        s.props = Props.Select(n => Prop(t, n).gameObject).ToArray();
+        s.walls = new[] { Go(t, "wall") };
+        return s;
+    }
+
+    // the unit prefabs: name → its unit_custom class (a prefab name has no '_')
+    static readonly Dictionary<string, Type> Units = new Dictionary<string, Type> {
+        { "Soldier", typeof(unit_custom_soldier) }, { "Militia", typeof(unit_custom_militia) }, { "Civilian", typeof(unit_custom_civilian) },
+        { "ZombieMale", typeof(unit_custom_zombie_male) }, { "ZombieFemale", typeof(unit_custom_zombie_female) },
+        { "ZombieHulk", typeof(unit_custom_zombie_hulk) }, { "ZombieTank", typeof(unit_custom_zombie_tank) },
+        { "APC4x4", typeof(unit_custom_APC4x4) }, { "HeavyTank", typeof(unit_custom_HeavyTank) },
+        { "LightTank", typeof(unit_custom_LightTank) }, { "MissileLauncher", typeof(unit_custom_MissileLauncher) } };
+    static readonly string[] Weapons = { "Handgun", "AssaultRifle1", "RocketLauncher", "knife1", "Medigun" };
+    static string[] Pickups => Names("pickup", "health");
+    static string[] Props => Names("prop", "rock");
+    static string[] Grounds => Names("ground", "grass");
+
+    // Every value that data/ gives a key (e.g. "ground"), so that the prefabs named by the data exist.
+    static string[] Names(string key, string fallback)
+    {
+        var found = new SortedSet<string> { fallback };
+        foreach (var m in System.Text.RegularExpressions.Regex.Matches(Bundle(), "\"" + key + "\"\\s*:\\s*\"([^\"_]+)\""))
+            found.Add(((System.Text.RegularExpressions.Match)m).Groups[1].Value);
+        return found.ToArray();
+    }
+
+    static string bundle_text;
+    static string Bundle() => bundle_text ??= File.ReadAllText(Path.Combine(DataDir, "bundle.json"));
+
+    // The values that data/ models use for each key of a unit (prop key order of its class), plus one default.
+    static List<string> Values(string prefab, string key, int index)
+    {
+        var vals = new List<string> { key + "1" };
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Bundle(), "\"(" + prefab + "_[A-Za-z0-9_]+)\""))
+        {
+            var parts = m.Groups[1].Value.Split('_');
+            if (index + 1 < parts.Length && parts[index + 1] != "none" && !vals.Contains(parts[index + 1])) vals.Add(parts[index + 1]);
+        }
+        return vals;
+    }
+
+    /// <summary>
+    /// A unit prefab: game_entity with its hud, the unit_custom class with one child renderer, object or
+    /// material per prop value, weapon objects with game_weapon, an Animator, an AudioSource and FadeObjectInOut.
+    /// </summary>
+    static game_entity Unit(Transform parent, string name, Type type)
+    {
+        var go = Go(parent, name);
+        go.AddComponent<AudioSource>();
+        var custom = (unit_custom)go.AddComponent(type);
+        custom.ani = Add<Animator>(go.transform, "model");
+        var keys = custom.get_keys();
+        for (int i = 0; i < keys.Length; i++)
+        {
+            var field = type.GetField(keys[i]);
+            if (field == null) continue;
+            var weapon = keys[i] == "obj_weapon";
+            var names = Values(name, keys[i], i).Union(weapon ? Weapons : new string[0]).ToList();
+            var el = field.FieldType.GetElementType();
+            var arr = Array.CreateInstance(el, names.Count);
+            for (int j = 0; j < names.Count; j++)
+            {
+                object v = el == typeof(Material) ? new Material(Shader.Find("Standard")) { name = names[j] }
+                    : el == typeof(GameObject) ? (weapon ? Weapon(go.transform, names[j]).gameObject : Go(go.transform, keys[i] + "/" + names[j]))
+                    : Add<MeshRenderer>(go.transform, keys[i] + "/" + names[j]);
+                arr.SetValue(v, j);
+            }
+            field.SetValue(custom, arr);
+        }
+        go.AddComponent<FadeObjectInOut>();
+        var e = go.AddComponent<game_entity>();
+        e.prefab_name = name;
+        e.hud = Add<game_entity_hud>(go.transform, "hud");
+        e.elevate_curve = AnimationCurve.Linear(0, 0, 1, 1);
+        return e;
+    }
+
+    static game_weapon Weapon(Transform parent, string name)
+    {
+        var w = Add<game_weapon>(parent, name);
+        w.title = name;
+        return w;
+    }
+
+    static game_pickup Pickup(Transform parent, string name)
+    {
+        var pk = Add<game_pickup>(parent, name);
+        pk.prefab_name = name;
+        pk.gameObject.AddComponent<AudioSource>();
+        pk.model = Go(pk.transform, "model");
+        pk.take_effect = Go(pk.transform, "take_effect");
+        pk.elevate_curve = AnimationCurve.Linear(0, 0, 1, 1);
+        return pk;
+    }
+
+    static game_unit Prop(Transform parent, string name) => Add<game_unit>(parent, name);
+
+    /// <summary>
+    /// app.prefab_level: game_level, game_log_manager and game_battle on one object, with its containers,
+    /// unit buttons and the prefabs of tiles, grounds, props, pickups and units.
+    /// </summary>
+    static GameObject Level(Transform prefabs, GameObject value)
+    {
+        var lv = Add<game_level>(prefabs, "level");
+        var t = lv.transform;
+        lv.log = lv.gameObject.AddComponent<game_log_manager>();
+        lv.battle = lv.gameObject.AddComponent<game_battle>();
+        lv.level_canvas = Add<Canvas>(t, "level_canvas");
+        lv.product_value_prefab = value;
+        var assets = Go(prefabs, "level_assets").transform;
+
+        var tile = Add<game_tile>(assets, "tile");
+        tile.rescue_prefab = Add<FadeObjectInOut>(assets, "rescue").gameObject;
+        lv.prefab_tile = tile.gameObject;
+        lv.prefab_tile_frame = Go(assets, "tile_frame");
+        lv.prefab_ground = Grounds.Select(n => Add<ground_base>(assets, "grounds/" + n).gameObject).ToArray();
+        lv.prefab_props = Props.Select(n => Prop(Child(assets, "props"), n).gameObject).ToArray();
+        lv.prefab_pickups = Pickups.Select(n => Pickup(Child(assets, "pickups"), n).gameObject).ToArray();
+        lv.prefab_entities = Units.Select(u => Unit(Child(assets, "units"), u.Key, u.Value).gameObject).ToArray();
+        return lv.gameObject;
+    }
+}
