@@ -64,7 +64,7 @@ public static class Program
                     var p = Camera.main.WorldToScreenPoint(new Vector3(F(a[1]), F(a[2]), F(a[3])));
                     Engine.Tap(new Vector2(p.x, p.y)); Engine.Frame(); Engine.Frame(); break;
                 case "show": Show(); break;
-                case "call": Call(a[1], a[2], a.Skip(3).ToArray()); break;
+                case "call": Print(Call(a[1], a[2], a.Skip(3).ToArray())); break;
                 default: Console.WriteLine("unknown command: " + a[0]); break;
             }
         }
@@ -74,20 +74,42 @@ public static class Program
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
+    // What a call gives back; a picture (a thumbnail, a PNG) by its size.
+    static void Print(object r)
+    {
+        if (r is byte[] png) { var t = new Texture2D(2, 2); t.LoadImage(png); Console.WriteLine($"= PNG {t.width}x{t.height}, {png.Length} bytes"); }
+        else if (r is Texture tex) Console.WriteLine($"= {r.GetType().Name} {tex.width}x{tex.height}");
+        else if (r != null && !(r is System.Collections.IEnumerator)) Console.WriteLine("= " + r);
+    }
+
     /// <summary>
-    /// What a scene button does: calls METHOD on the N-th (from 1) active component of TYPE.
+    /// What a scene button does: calls METHOD on the N-th (from 1) active component of TYPE. An argument
+    /// for a component parameter names one the same way (TYPE#N), as the button that passes its own row.
     /// </summary>
     public static object Call(string type_n, string method, params string[] args)
+    {
+        var target = Find(type_n);
+        var type = target.GetType();
+        var m = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
+            .Where(x => x.Name == method && x.GetParameters().Length >= args.Length && x.GetParameters().Skip(args.Length).All(q => q.IsOptional))
+            .OrderBy(x => x.GetParameters().Take(args.Length).Count(q => typeof(Component).IsAssignableFrom(q.ParameterType))).First();
+        var ps = m.GetParameters().Select((q, i) => i >= args.Length ? q.DefaultValue
+            : typeof(Component).IsAssignableFrom(q.ParameterType) ? Find(args[i])
+            : Convert.ChangeType(args[i], q.ParameterType, CultureInfo.InvariantCulture)).ToArray();
+        var r = m.Invoke(target, ps);
+        if (r is System.Collections.IEnumerator e) ((MonoBehaviour)target).StartCoroutine(e);
+        return r;
+    }
+
+    static Component Find(string type_n)
     {
         var parts = type_n.Split('#');
         int n = parts.Length > 1 ? int.Parse(parts[1]) : 1;
         var type = typeof(app).Assembly.GetType(parts[0]) ?? typeof(Engine).Assembly.GetTypes().First(t => t.Name == parts[0]);
-        var target = UnityEngine.Object.FindObjectsOfType(type).Cast<Component>().Where(c => c.gameObject.activeInHierarchy).ElementAt(n - 1);
-        var m = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).First(x => x.Name == method && x.GetParameters().Length >= args.Length && x.GetParameters().Skip(args.Length).All(q => q.IsOptional));
-        var ps = m.GetParameters().Select((q, i) => i < args.Length ? Convert.ChangeType(args[i], q.ParameterType, CultureInfo.InvariantCulture) : q.DefaultValue).ToArray();
-        var r = m.Invoke(target, ps);
-        if (r is System.Collections.IEnumerator e) ((MonoBehaviour)target).StartCoroutine(e);
-        return r;
+        var all = UnityEngine.Object.FindObjectsOfType(type, true).Cast<Component>().ToList();
+        var active = all.Where(c => c.gameObject.activeInHierarchy).ToList();
+        // a button may also be wired to a panel that is hidden until that call shows it
+        return (active.Count > 0 ? active : all).ElementAt(n - 1);
     }
 
     /// <summary>

@@ -23,6 +23,7 @@ public static class Scenes
         Engine.PersistentDataPath = prefs;
         Engine.HostMap["game.example"] = server;
         Engine.HostMap["games.example"] = server;
+        Engine.HostMap["graph.facebook.com"] = server;  // Facebook profile pictures: blank art from the server stand-in
         Engine.RegisterScene("scene_splash", () => new GameObject("splash").AddComponent<game_splash>());
         Engine.RegisterScene("scene_app", App);
         Engine.RegisterScene("scene_main", () => new GameObject("main").AddComponent<game_main>());
@@ -105,6 +106,38 @@ public static class Scenes
 
     static GameObject Go(Transform parent, string path) => Child(parent, path).gameObject;
 
+    // Where a prefab keeps a component's fields: each path runs from the component down, a step naming
+    // one of its fields makes (or takes) that field's object, e.g. "rend/items_container" puts the
+    // list inside the window that Hide turns off. The fill call would put them straight under it.
+    static void At(Component c, params string[] paths)
+    {
+        foreach (var path in paths)
+        {
+            var parent = c.transform;
+            foreach (var name in path.Split('/'))
+            {
+                var f = c.GetType().GetField(name);
+                var cur = f?.GetValue(c) as UnityEngine.Object;
+                var t = cur != null ? (cur is GameObject g ? g.transform : ((Component)cur).transform) : Child(parent, name);
+                if (f != null && cur == null)
+                    f.SetValue(c, f.FieldType == typeof(GameObject) ? t.gameObject : f.FieldType == typeof(Transform) ? t : t.GetComponent(f.FieldType) ?? t.gameObject.AddComponent(f.FieldType));
+                parent = t;
+            }
+        }
+    }
+
+    // The fixed words a prefab shows on a button or mark ("button_play=PLAY"), as a Text inside it.
+    static void Labels(Component c, params string[] pairs)
+    {
+        foreach (var pair in pairs)
+        {
+            var kv = pair.Split('=');
+            At(c, kv[0]);
+            var v = c.GetType().GetField(kv[0]).GetValue(c);
+            Add<Text>(v is GameObject g ? g.transform : ((Component)v).transform, "label").text = kv[1];
+        }
+    }
+
     /// <summary>
     /// scene_app: the app object and all it holds, kept across scenes by app.Awake.
     /// </summary>
@@ -130,6 +163,13 @@ public static class Scenes
         var p = prefabs.transform;
         var value = Add<game_product_value>(p, "product_value").gameObject;
         value.AddComponent<Billboard>();
+        var pv = value.GetComponent<game_product_value>();
+        foreach (var k in new[] { "cash", "gold", "stars", "spins", "booster_duplicator", "booster_medibomber", "booster_terminator",
+            "booster_exterminator", "booster_groundster", "booster_snatcher", "hero_health", "hero_move", "hero_attack", "hero_skin", "hero_weapon" })
+        {
+            At(pv, new[] { "text_", "image_" }.Where(x => typeof(game_product_value).GetField(x + k) != null).Select(x => "container_" + k + "/" + x + k).ToArray());
+            ((GameObject)typeof(game_product_value).GetField("container_" + k).GetValue(pv)).AddComponent<CanvasGroup>();
+        }
 
         var cam = Add<game_camera>(r, "GameCamera");
         cam.CameraPlayer = Add<Camera>(cam.transform, "CameraPlayer");
@@ -144,14 +184,18 @@ public static class Scenes
         // the canvas and its panels
         var canvas = Add<Canvas>(r, "GameCanvas").transform;
         ui.GameCanvas = canvas.gameObject;
+        ui.ui_canvas_group = canvas.gameObject.AddComponent<CanvasGroup>();  // admin key U fades the whole UI
         ui.LobbyContainer = Go(canvas, "LobbyContainer");
         ui.LobbyPanel = Go(canvas, "LobbyContainer/LobbyPanel");
         var lobby = ui.LobbyPanel.transform;
 
         ui.store = Add<game_store>(canvas, "store");
+        ui.store.rend = ui.store.gameObject.AddComponent<CanvasGroup>();
         ui.store.category_template = Add<game_product_category>(p, "store_category").gameObject;
         var item = Add<game_product_item>(p, "store_item");
         item.product_value_prefab = value;
+        At(item, "buy_button/buy_text", "ribbon/ribbon_text", "enddate_container/enddate_text", "locked/locked_level");
+        Labels(item, "locked=LOCKED");
         ui.store.item_template = item.gameObject;
 
         ui.miniloader = Add<game_ui_miniloader>(canvas, "miniloader");
@@ -172,17 +216,27 @@ public static class Scenes
 
         ui.product_window = Add<game_product_window>(canvas, "product_window");
         ui.product_window.product_value_prefab = value;
+        ui.product_window.rend = ui.product_window.gameObject.AddComponent<CanvasGroup>();
+        ui.product_window.gameObject.AddComponent<AudioSource>();
+        Add<Text>(ui.product_window.transform, "title").text = "YOU GOT";
         ui.product_banners = Add<game_product_banner>(lobby, "product_banners");
         ui.product_banners.banner = Add<game_product_banner_item>(ui.product_banners.transform, "banner");
         ui.level_banners = Add<game_level_banner>(lobby, "level_banners");
         ui.level_banners.banner = Add<game_level_banner_item>(ui.level_banners.transform, "banner");
 
-        ui.daily_bouns = Add<game_daily_bouns>(canvas, "daily_bouns");
+        ui.daily_bouns = Add<game_daily_bouns>(lobby, "daily_bouns");
+        Add<Text>(ui.daily_bouns.transform, "label").text = "DAILY BONUS";
+        At(ui.daily_bouns, "rend/items_container");
         var day = Add<game_daily_bouns_item>(p, "day_item");
         day.product_value_prefab = value;
+        At(day, "ribbon/ribbon_text");
+        Labels(day, "GetItTomorrow=GET IT TOMORROW", "RewardRecived=RECEIVED", "ButtonClaim=CLAIM", "locked=LOCKED");
         ui.daily_bouns.item_template = day.gameObject;
 
-        ui.spin_the_wheel = Add<game_spin_the_wheel>(canvas, "spin_the_wheel");
+        ui.spin_the_wheel = Add<game_spin_the_wheel>(lobby, "spin_the_wheel");
+        Add<Text>(ui.spin_the_wheel.transform, "label").text = "SPIN THE WHEEL";
+        At(ui.spin_the_wheel, "rend/slice_container", "rend/spins_amount", "rend/button_spin_object");
+        Labels(ui.spin_the_wheel, "button_spin_object=SPIN");
         var slice = Add<game_spin_the_wheel_item>(p, "wheel_slice");
         slice.product_value_prefab = value;
         ui.spin_the_wheel.slice_template = slice.gameObject;
@@ -195,14 +249,41 @@ public static class Scenes
         levels.challenge = Add<game_level_category>(levels.transform, "categories/challenge");
         levels.challenge.container_code = "challenge";
         levels.categories_container = levels.arena.transform.parent.gameObject;
+        At(levels.template_item, "no_container/no");
+        Labels(levels.template_item, "button_play=PLAY", "button_done=DONE", "locked=LOCKED");
+        Labels(levels, "button_multiplayer=MULTIPLAYER");
+        At(levels.arena, "category_name");
+        levels.arena.category_name.text = "ARENA";
+        At(levels.challenge, "category_name");
+        levels.challenge.category_name.text = "WEEKLY CHALLENGES";
 
-        ui.level_dialog = Add<game_level_dialog>(canvas, "level_dialog");
-        ui.level_dialog.product_value_prefab = value;
-        ui.message = Add<game_message>(canvas, "message");
+        var dialog = ui.level_dialog = Add<game_level_dialog>(canvas, "level_dialog");
+        dialog.product_value_prefab = value;
+        dialog.wrapper = dialog.gameObject.AddComponent<CanvasGroup>();
+        At(dialog, "btn_play/buy_text", "locked/locked_text", "locked/locked_no");
+        dialog.locked_text.text = "REACH CAMPAIGN LEVEL";
+        Labels(dialog, "to_win_title=TO WIN", "win_text=YOU WIN", "lose_text=YOU LOSE", "btn_retry=RETRY", "btn_give_up=GIVE UP",
+            "btn_continue=CONTINUE", "btn_cancel=CANCEL", "btn_close=CLOSE", "btn_close2=CLOSE", "locked=LOCKED");
+        var message = ui.message = Add<game_message>(canvas, "message");
+        At(message, "rend/content_body/user_image", "rend/content_body/user_name", "rend/content_body/message_image", "rend/content_body/message_body",
+            "rend/message_facebook_button", "rend/message_action_button/buy_text", "rend/message_action_button/buy_icon_cash",
+            "rend/message_action_button/buy_icon_gold", "rend/message_action_button/buy_icon_stars", "rend/message_action_button/buy_icon_spins");
+        Labels(message, "message_facebook_button=CONNECT WITH FACEBOOK");
 
-        ui.counter_cash = Add<game_ui_counter>(lobby, "counter_cash");
-        ui.counter_gold = Add<game_ui_counter>(lobby, "counter_gold");
-        ui.counter_stars = Add<game_ui_counter>(lobby, "counter_stars");
+        var audio = a.audioRef;
+        foreach (var (b, text) in new[] { ("button_audio_1", "SOUND ON"), ("button_audio_2", "MUSIC OFF"), ("button_audio_3", "SOUND OFF") })
+        {
+            var go = Go(canvas, "audio_buttons/" + b);
+            typeof(game_audio_manager).GetField(b).SetValue(audio, go);
+            Add<Text>(go.transform, "label").text = text;
+        }
+        ui.profile_player_username = Add<Text>(canvas, "profile/profile_player_username");
+        ui.profile_player_image = Add<RawImage>(canvas, "profile/profile_player_image");
+
+        // the balance bar stays up in levels too (a win's reward counts up there)
+        ui.counter_cash = Add<game_ui_counter>(canvas, "counters/counter_cash");
+        ui.counter_gold = Add<game_ui_counter>(canvas, "counters/counter_gold");
+        ui.counter_stars = Add<game_ui_counter>(canvas, "counters/counter_stars");
         Boosters(ui, Child(canvas, "boosters"));
 
         ui.PopupMissionObjectives = Add<CanvasGroup>(canvas, "PopupMissionObjectives");
@@ -220,6 +301,10 @@ public static class Scenes
             "Stats Weapon/Stat Grid/Stat 2/text_weapon_force", "Stats Weapon/Stat Grid/Stat 3/text_weapon_radius" })
             Add<Text>(profile, "container/Content/" + t);
 
+        // a panel's own CanvasGroup sits on the panel, so that its texts fade with it
+        foreach (var c in root.GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var f in new[] { "rend", "wrapper" }.Select(n => c.GetType().GetField(n)))
+                if (f != null && f.FieldType == typeof(CanvasGroup) && f.GetValue(c) == null) f.SetValue(c, c.GetComponent<CanvasGroup>() ?? c.gameObject.AddComponent<CanvasGroup>());
         Engine.Fill(root);
         root.SetActive(true);
     }
@@ -236,16 +321,20 @@ public static class Scenes
     /// </summary>
     static void Boosters(game_ui ui, Transform parent)
     {
-        foreach (var (name, select) in new[] {
-            ("duplicator", game_booster.select_type.only_with_entity), ("medibomber", game_booster.select_type.all_grids),
-            ("terminator", game_booster.select_type.only_with_entity), ("exterminator", game_booster.select_type.all_grids),
-            ("groundster", game_booster.select_type.only_without_entity), ("snatcher", game_booster.select_type.only_with_entity) })
+        foreach (var (name, select, min, max, radius) in new[] {
+            ("duplicator", game_booster.select_type.only_with_entity, 0, 0, 0), ("medibomber", game_booster.select_type.all_grids, 2, 4, 1),
+            ("terminator", game_booster.select_type.only_with_entity, 5, 8, 0), ("exterminator", game_booster.select_type.all_grids, 2, 4, 1),
+            ("groundster", game_booster.select_type.only_without_entity, 0, 0, 0), ("snatcher", game_booster.select_type.only_with_entity, 0, 0, 0) })
         {
             var b = Add<game_booster>(parent, name);
             b.booster_name = name;
             b.tile_select = (int)select;
+            b.booster_force_min = min;
+            b.booster_force_max = max;
+            b.booster_explode_radius = radius;
             ui.boosters.Add(b);
         }
+        ui.boosters[4].booster_entity_model = "Soldier_HeadUnequipped_black_BodyUnequipped_blue_none_AssaultRifle1";
     }
 
     /// <summary>
@@ -271,8 +360,8 @@ public static class Scenes
         { "APC4x4", typeof(unit_custom_APC4x4) }, { "HeavyTank", typeof(unit_custom_HeavyTank) },
         { "LightTank", typeof(unit_custom_LightTank) }, { "MissileLauncher", typeof(unit_custom_MissileLauncher) } };
     static readonly string[] Weapons = { "Handgun", "AssaultRifle1", "RocketLauncher", "knife1", "Medigun" };
-    static string[] Pickups => Names("pickup", "health");
-    static string[] Props => Names("prop", "rock");
+    static string[] Pickups => Names("pickup_model", "health");
+    static string[] Props => Names("unit", "rock").Except(new[] { "Player", "Enemy", "Civilian", "PickupItem" }).ToArray();
     static string[] Grounds => Names("ground", "grass");
 
     // Every value that data/ gives a key (e.g. "ground"), so that the prefabs named by the data exist.
@@ -287,10 +376,12 @@ public static class Scenes
     static string bundle_text;
     static string Bundle() => bundle_text ??= File.ReadAllText(Path.Combine(DataDir, "bundle.json"));
 
-    // The values that data/ models use for each key of a unit (prop key order of its class), plus one default.
+    // The values that data/ models use for each key of a unit (prop key order of its class), after one
+    // default named by the key ("mesh_head" → "Head1"; a value never holds '_', the model separator).
     static List<string> Values(string prefab, string key, int index)
     {
-        var vals = new List<string> { key + "1" };
+        var word = key.Substring(key.IndexOf('_') + 1);
+        var vals = new List<string> { char.ToUpper(word[0]) + word.Substring(1) + "1" };
         foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Bundle(), "\"(" + prefab + "_[A-Za-z0-9_]+)\""))
         {
             var parts = m.Groups[1].Value.Split('_');
@@ -299,9 +390,14 @@ public static class Scenes
         return vals;
     }
 
+    // blank art: a renderer (a mesh to draw), a named texture
+    static MeshRenderer Mesh(Transform parent, string path) => Add<MeshRenderer>(parent, path);
+    static Texture2D Tex(string name) => new Texture2D(16, 16) { name = name };
+
     /// <summary>
-    /// A unit prefab: game_entity with its hud, the unit_custom class with one child renderer, object or
-    /// material per prop value, weapon objects with game_weapon, an Animator, an AudioSource and FadeObjectInOut.
+    /// A unit prefab: game_entity with its hud (speech bubble, health bar), the unit_custom class with one
+    /// child renderer, object or material per prop value, weapon objects with game_weapon (a vehicle fires
+    /// its cannon), an Animator, an AudioSource and FadeObjectInOut.
     /// </summary>
     static game_entity Unit(Transform parent, string name, Type type)
     {
@@ -309,6 +405,7 @@ public static class Scenes
         go.AddComponent<AudioSource>();
         var custom = (unit_custom)go.AddComponent(type);
         custom.ani = Add<Animator>(go.transform, "model");
+        var model = custom.ani.transform;
         var keys = custom.get_keys();
         for (int i = 0; i < keys.Length; i++)
         {
@@ -316,29 +413,45 @@ public static class Scenes
             if (field == null) continue;
             var weapon = keys[i] == "obj_weapon";
             var names = Values(name, keys[i], i).Union(weapon ? Weapons : new string[0]).ToList();
+            if (weapon) names.RemoveAt(0);
             var el = field.FieldType.GetElementType();
             var arr = Array.CreateInstance(el, names.Count);
             for (int j = 0; j < names.Count; j++)
             {
                 object v = el == typeof(Material) ? new Material(Shader.Find("Standard")) { name = names[j] }
-                    : el == typeof(GameObject) ? (weapon ? Weapon(go.transform, names[j]).gameObject : Go(go.transform, keys[i] + "/" + names[j]))
-                    : Add<MeshRenderer>(go.transform, keys[i] + "/" + names[j]);
+                    : weapon ? Weapon(Child(model, "hand"), names[j]).gameObject
+                    : el == typeof(GameObject) ? Body(model, keys[i] + "/" + names[j])
+                    : Mesh(model, keys[i] + "/" + names[j]);
                 arr.SetValue(v, j);
             }
             field.SetValue(custom, arr);
         }
+        if (!keys.Contains("obj_weapon")) custom.weapon = Weapon(model, "cannon");
         go.AddComponent<FadeObjectInOut>();
         var e = go.AddComponent<game_entity>();
-        e.prefab_name = name;
+        e.title = e.prefab_name = name;
         e.hud = Add<game_entity_hud>(go.transform, "hud");
+        At(e.hud, "SpeakBubble/SpeakBuubleText", "HealthBar/HealthBarFill");
         e.elevate_curve = AnimationCurve.Linear(0, 0, 1, 1);
         return e;
+    }
+
+    // a whole-body look (a civilian): its own animator and mesh
+    static GameObject Body(Transform parent, string path)
+    {
+        var b = Go(parent, path);
+        b.AddComponent<Animator>();
+        Mesh(b.transform, "mesh");
+        return b;
     }
 
     static game_weapon Weapon(Transform parent, string name)
     {
         var w = Add<game_weapon>(parent, name);
         w.title = name;
+        Mesh(w.transform, "mesh");
+        w.effect = Go(w.transform, "effect");
+        w.effect.SetActive(false);
         return w;
     }
 
@@ -346,18 +459,38 @@ public static class Scenes
     {
         var pk = Add<game_pickup>(parent, name);
         pk.prefab_name = name;
-        pk.gameObject.AddComponent<AudioSource>();
+        pk.gameObject.AddComponent<AudioSource>().clip = AudioClip.Create("take", 22050, 1, 44100, false);
         pk.model = Go(pk.transform, "model");
+        Mesh(pk.model.transform, "mesh");
         pk.take_effect = Go(pk.transform, "take_effect");
+        pk.take_effect.SetActive(false);
         pk.elevate_curve = AnimationCurve.Linear(0, 0, 1, 1);
+        pk.SpinAndBounce = true;
         return pk;
     }
 
-    static game_unit Prop(Transform parent, string name) => Add<game_unit>(parent, name);
+    static game_unit Prop(Transform parent, string name)
+    {
+        var u = Add<game_unit>(parent, name);
+        Mesh(u.transform, "model");
+        return u;
+    }
+
+    // a ground: its texture variant and the overlap it lays on lower neighbours, named by the ground
+    static GameObject Ground(Transform parent, string name, int priority)
+    {
+        var g = Add<ground_base>(parent, name);
+        g.texTexture = Tex(name);
+        g.texOverlap = Tex(name + "-overlap");
+        g.overlap_priority = priority;
+        Mesh(g.transform, "plane");
+        return g.gameObject;
+    }
 
     /// <summary>
-    /// app.prefab_level: game_level, game_log_manager and game_battle on one object, with its containers,
-    /// unit buttons and the prefabs of tiles, grounds, props, pickups and units.
+    /// app.prefab_level: game_level, game_log_manager and game_battle on one object, with its canvas and unit
+    /// buttons, the containers (made by the fill call), the board collider, and the prefabs of tiles (13
+    /// markers, a rescue mark, a click sound), the frame, grounds, props, pickups and units.
     /// </summary>
     static GameObject Level(Transform prefabs, GameObject value)
     {
@@ -367,13 +500,30 @@ public static class Scenes
         lv.battle = lv.gameObject.AddComponent<game_battle>();
         lv.level_canvas = Add<Canvas>(t, "level_canvas");
         lv.product_value_prefab = value;
+        var buttons = new[] { "skip", "chat", "info", "move", "melee", "bullet", "missile", "heal" };
+        At(lv, buttons.Select(b => "level_canvas/unit_buttons/unit_button_" + b).ToArray());
+        Labels(lv, buttons.Select(b => "unit_button_" + b + "=" + b.ToUpper()).ToArray());
+        lv.level_collider = Child(t, "level_collider");
+        Mesh(lv.level_collider, "box");
         var assets = Go(prefabs, "level_assets").transform;
 
         var tile = Add<game_tile>(assets, "tile");
-        tile.rescue_prefab = Add<FadeObjectInOut>(assets, "rescue").gameObject;
+        tile.gameObject.AddComponent<AudioSource>();
+        tile.sound_click = AudioClip.Create("click", 4410, 1, 44100, false);
+        foreach (var f in typeof(game_tile).GetFields().Where(f => f.Name.StartsWith("square_") || f.Name.StartsWith("trig_")))
+        {
+            var mark = Go(tile.transform, f.Name);
+            Mesh(mark.transform, "quad");
+            mark.SetActive(false);
+            f.SetValue(tile, mark);
+        }
+        var rescue = Add<FadeObjectInOut>(assets, "rescue");
+        Mesh(rescue.transform, "model");
+        tile.rescue_prefab = rescue.gameObject;
         lv.prefab_tile = tile.gameObject;
         lv.prefab_tile_frame = Go(assets, "tile_frame");
-        lv.prefab_ground = Grounds.Select(n => Add<ground_base>(assets, "grounds/" + n).gameObject).ToArray();
+        Mesh(lv.prefab_tile_frame.transform, "mesh");
+        lv.prefab_ground = Grounds.Select((n, i) => Ground(Child(assets, "grounds"), n, i)).ToArray();
         lv.prefab_props = Props.Select(n => Prop(Child(assets, "props"), n).gameObject).ToArray();
         lv.prefab_pickups = Pickups.Select(n => Pickup(Child(assets, "pickups"), n).gameObject).ToArray();
         lv.prefab_entities = Units.Select(u => Unit(Child(assets, "units"), u.Key, u.Value).gameObject).ToArray();

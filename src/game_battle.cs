@@ -165,13 +165,15 @@ public class game_battle : MonoBehaviour
 		Debug.Log("tcp started " + tcp_host + ":" + tcp_port);
         try
         {
+            // Set before the listener starts, which leaves its loop once tcp_alive is false.
+            tcp_alive = true;
             tcp_thread = new Thread(new ThreadStart(tcp_listener));
             tcp_thread.IsBackground = true;
             tcp_thread.Start();
-            tcp_alive = true;
         }
         catch (Exception e)
         {
+            tcp_alive = false;
             Debug.Log("On client connect exception " + e);
         }
 	

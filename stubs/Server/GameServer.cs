@@ -123,6 +123,7 @@ namespace Server
             else if (path == ServicePath + "bundle/" + bundle["version"]) Send(c, 200, Encoding.ASCII.GetBytes(packed));
             else if (path == ServicePath + "battle/000.log") BattleLog(c);
             else if (path.StartsWith(ServicePath + "images/")) Send(c, 200, Image(path.Substring(ServicePath.Length + 7)));
+            else if (path.EndsWith("/picture")) Send(c, 200, Image(""));  // a Facebook profile picture (the host maps the graph host here)
             else Send(c, 404, new byte[0]);
         }
 
@@ -237,7 +238,7 @@ namespace Server
                     break;
                 default: ok = false; break;
             }
-            if (!ok && (action.StartsWith("admin.") || action == "hero.update" || action == "facebookConnect")) reply["error"] = true;
+            if (!ok && action.StartsWith("admin.")) reply["error"] = true;  // the editor and the testing bundle show it
             reply["success"] = ok;
             Common(u, reply, self, hero);
             return reply;

@@ -375,6 +375,7 @@ namespace UnityEngine
     public class AnimationCurve
     {
         Keyframe[] k = new Keyframe[0];
+        public AnimationCurve() { }
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
         public Keyframe[] keys { get => (Keyframe[])k.Clone(); set { k = (Keyframe[])(value ?? new Keyframe[0]).Clone(); Array.Sort(k, (p, q) => p.time.CompareTo(q.time)); } }
         public int length => k.Length;

@@ -47,12 +47,12 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object { var a = FindObjectsOfType<T>(); return a.Length > 0 ? a[0] : null; }
         public static T[] FindObjectsOfType<T>() where T : Object => Array.ConvertAll(FindObjectsOfType(typeof(T)), o => (T)o);
         public static Object FindObjectOfType(Type type) { var a = FindObjectsOfType(type); return a.Length > 0 ? a[0] : null; }
-        public static Object[] FindObjectsOfType(Type type)
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive = false)
         {
             var r = new List<Object>();
             foreach (var g in Engine.Objects())
             {
-                if (!g.activeInHierarchy) continue;
+                if (!includeInactive && !g.activeInHierarchy) continue;
                 if (type.IsInstanceOfType(g)) r.Add(g);
                 foreach (var c in g.comps) if (!c.destroyed && type.IsInstanceOfType(c)) r.Add(c);
             }

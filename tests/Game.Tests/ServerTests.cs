@@ -127,11 +127,7 @@ public class ServerTests : IDisposable
     [Fact]
     public void GameBuyThroughAppCallIsRefusedWhenShort()
     {
-        Engine.Reset();
-        Engine.FixedDeltaTime = 0;
-        Scenes.Setup(server.Address, Path.Combine(Path.GetTempPath(), "server-tests-" + Guid.NewGuid()), Server.Program.FindData());
-        Engine.LoadScene("scene_splash");
-        Assert.True(Engine.RunUntil(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "scene_main", 30));
+        TestLevel.Start(server);
         string reply = null;
         Action<string, Hashtable> done = (str, extra) => reply = str;
         app.call(new Dictionary<string, string> { ["action"] = "buy.product", ["product_id"] = "10" }, done);
