@@ -44,9 +44,22 @@ public static class Scenes
         var e = root.AddComponent<game_editor>();
         e.units_container = Child(root.transform, "units");
         e.units = Units.Select(u => Unit(e.units_container, u.Key, u.Value).GetComponent<unit_custom>()).ToArray();
+        foreach (var u in e.units.Skip(1)) u.gameObject.SetActive(false);
         e.units2 = new unit_custom[0];
-        e.units_ddl = Add<Dropdown>(root.transform, "units_ddl");
-        e.props = Enumerable.Range(0, 12).Select(i => { var row = Go(root.transform, "props/prop" + i); Add<Text>(row.transform, "Text"); Add<Dropdown>(row.transform, "Dropdown"); return row; }).ToArray();
+        // a dropdown shows its choice in its caption; a change calls the editor, as the scene wires it
+        e.units_ddl = Choice(root.transform, "units_ddl", e.button_select);
+        e.props = Enumerable.Range(0, 13).Select(i =>
+        {
+            var row = Go(root.transform, "props/prop" + i);
+            Add<Text>(row.transform, "Text");
+            Choice(row.transform, "Dropdown", e.prop_change);
+            return row;
+        }).ToArray();
+        foreach (var (b, text) in new[] { ("button_random", "RANDOM"), ("button_reset", "RESET"), ("button_weapon", "WEAPON"), ("button_save", "SAVE") })
+            Add<Text>(root.transform, "buttons/" + b + "/label").text = text;
+        e.loading = Go(root.transform, "loading");
+        Add<Text>(e.loading.transform, "label").text = "SAVING...";
+        e.loading.SetActive(false);
         Engine.Fill(root);
         root.SetActive(true);
     }
@@ -59,7 +72,8 @@ public static class Scenes
         var root = new GameObject("greenroom");
         root.SetActive(false);
         var g = root.AddComponent<green_room>();
-        g.actors = new[] { ("Soldier", "HeadUnequipped_black_BodyUnequipped_blue_none_Handgun"), ("Militia", ""), ("ZombieMale", "") }
+        g.actors = new[] { ("Soldier", "HeadUnequipped_black_BodyUnequipped_blue_none_Handgun"),
+            ("Militia", "Head1_green_Body1_green_Legs1_green_none_green_none_green_none_green_knife1"), ("ZombieMale", "Head1_Body1_Legs1_none") }
             .Select(a => new green_room.green_room_actor { entity = Unit(root.transform, a.Item1, Units[a.Item1]), props = a.Item2 }).ToArray();
         Engine.Fill(root);
         root.SetActive(true);
@@ -74,10 +88,10 @@ public static class Scenes
         root.SetActive(false);
         root.AddComponent<trailer_fade>();
         var t = root.AddComponent<trailer_video>();
-        t.actor1 = Unit(root.transform, "Soldier", Units["Soldier"]);
-        t.actor2 = Unit(root.transform, "Soldier2", Units["Soldier"]);
+        t.actor1 = Unit(Child(root.transform, "actor1"), "Soldier", Units["Soldier"]);
+        t.actor2 = Unit(Child(root.transform, "actor2"), "Soldier", Units["Soldier"]);
         t.videos = Enumerable.Range(1, 3).Select(i => new trailer_video.trailer_video_source {
-            player = Clip(root.transform, "clip" + i), delay = 0.5f, start = 0, duration = 1 }).ToArray();
+            player = Clip(root.transform, "clip" + i), delay = 0.5f, start = 0.5f * (i - 1), duration = 1 }).ToArray();
         Engine.Fill(root);
         root.SetActive(true);
     }
@@ -204,6 +218,7 @@ public static class Scenes
         ui.login = Add<game_ui_login>(canvas, "login");
         ui.loader = Add<game_ui_loader>(canvas, "loader");
         ui.matching = Add<game_ui_matching>(canvas, "matching");
+        Labels(ui.matching, "button_other=OTHER OPPONENT", "text_another=WAITING FOR ANOTHER PLAYER");
         ui.friends = Add<game_ui_friends_popup>(canvas, "friends");
         var friend = Add<game_ui_friends_item>(p, "friend_item");
         friend.manager = ui.friends;
@@ -301,6 +316,11 @@ public static class Scenes
             "Stats Weapon/Stat Grid/Stat 2/text_weapon_force", "Stats Weapon/Stat Grid/Stat 3/text_weapon_radius" })
             Add<Text>(profile, "container/Content/" + t);
 
+        // the windows the scene keeps hidden until they are shown
+        foreach (var go in new[] { ui.store.gameObject, ui.product_window.gameObject, dialog.gameObject, ui.daily_bouns.rend.gameObject,
+            ui.spin_the_wheel.rend.gameObject, message.rend.gameObject })
+            go.SetActive(false);
+
         // a panel's own CanvasGroup sits on the panel, so that its texts fade with it
         foreach (var c in root.GetComponentsInChildren<MonoBehaviour>(true))
             foreach (var f in new[] { "rend", "wrapper" }.Select(n => c.GetType().GetField(n)))
@@ -309,10 +329,19 @@ public static class Scenes
         root.SetActive(true);
     }
 
+    static Dropdown Choice(Transform parent, string path, Action changed)
+    {
+        var d = Add<Dropdown>(parent, path);
+        d.captionText = Add<Text>(d.transform, "Label");
+        d.onValueChanged.AddListener(_ => changed());
+        return d;
+    }
+
     static UnityEngine.Video.VideoPlayer Clip(Transform parent, string name)
     {
         var v = Add<UnityEngine.Video.VideoPlayer>(parent, name);
-        v.clip = new UnityEngine.Video.VideoClip { length = 2 };
+        v.playOnAwake = false;
+        v.clip = new UnityEngine.Video.VideoClip { name = name, length = 2 };
         return v;
     }
 
@@ -373,6 +402,8 @@ public static class Scenes
         return found.ToArray();
     }
 
+    // the looks the trailer dresses its actors in, besides those of data/
+    const string TrailerLooks = "\"Soldier_HeadScout_brown_BodyGunner_brown_Flammer_Flamethrower\" \"Soldier_HeadBeret_blue_BodyMedic_blue_none_AssaultRifle1\"";
     static string bundle_text;
     static string Bundle() => bundle_text ??= File.ReadAllText(Path.Combine(DataDir, "bundle.json"));
 
@@ -382,7 +413,7 @@ public static class Scenes
     {
         var word = key.Substring(key.IndexOf('_') + 1);
         var vals = new List<string> { char.ToUpper(word[0]) + word.Substring(1) + "1" };
-        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Bundle(), "\"(" + prefab + "_[A-Za-z0-9_]+)\""))
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(Bundle() + TrailerLooks, "\"(" + prefab + "_[A-Za-z0-9_]+)\""))
         {
             var parts = m.Groups[1].Value.Split('_');
             if (index + 1 < parts.Length && parts[index + 1] != "none" && !vals.Contains(parts[index + 1])) vals.Add(parts[index + 1]);

@@ -3179,7 +3179,8 @@ public class game_level : MonoBehaviour {
     public void log_player_win(game_log log) {
         if (log.team != 1 && log.team != -1) return;
         bool we_win = false;
-        if (log.team == GetLocalPlayer().team) {
+        // With no human side, the current player stands for the local one, as in DetectGameEnd.
+        if (log.team == (GetLocalPlayer() ?? GetCurrentPlayer()).team) {
             we_win = true;
         }
         if (we_win) {
@@ -3206,7 +3207,7 @@ public class game_level : MonoBehaviour {
     public void log_player_lose(game_log log) {
         if (log.team != 1 && log.team != -1) return;
         bool win = false;
-        var player = GetLocalPlayer();
+        var player = GetLocalPlayer() ?? GetCurrentPlayer();
         if (log.team != player.team) {
             win = true;
         }

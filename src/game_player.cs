@@ -305,7 +305,7 @@ public class game_player
 					break;
 				case "protect":
 					entity = level.get_entity_by_map_id(rule.entity_map_id);
-					if (!entity.alive) {return false;}
+					if (!entity.alive && !entity.rescued) {return false;}
 					if (entity.rescued) {rule.completed = true;}
 					break;
 				case "rescue":
@@ -791,8 +791,8 @@ public class game_player
 	public game_entity get_next_ready_entity_near(Vector3 pos)
 	{
 		List<game_entity> entities = this.entities;
-		// Sorts this.entities in place, which also reorders the list walked by
-		// get_next_ready_entity_after.
+		// Sorts this.entities in place; the round order walked by get_next_ready_entity_after is a
+		// copy.
 		entities.Sort((p1,p2)=>Vector3.Distance(p1.transform.position, pos).CompareTo(Vector3.Distance(p2.transform.position, pos)));
 
 		foreach(game_entity entity in entities) {

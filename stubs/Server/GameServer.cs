@@ -224,6 +224,7 @@ namespace Server
                 case "use.spins": ok = UseSpins(u, rq, reply); break;
                 case "battle.prepare": Prepare(u, rq, reply, self); break;
                 case "battle.report":
+                    Count(u.Events, "battle.report " + S(rq, "level_id"), 1);  // also a report with no result (the opponent left)
                     if (S(rq, "me") == "win") u.Wins++;
                     if (S(rq, "me") == "lose") u.Loses++;
                     Opponent(u, null, reply, self);
@@ -252,6 +253,7 @@ namespace Server
                 string key = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant();
                 u = new User { Id = id, Token = id + "-" + key, UserToken = id + "-" + helper.StringReverse(key), Name = "Guest" + id, Image = self + "images/user" + id + ".png" };
                 Users[u.Token] = u;
+                Console.WriteLine("new user " + u.Name + ", usertoken " + u.UserToken);  // what a friend match names (opptoken)
             }
             u.Platform = S(rq, "platform");
             if (S(rq, "basemodel") != "") u.BaseModel = S(rq, "basemodel");
