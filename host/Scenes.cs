@@ -458,6 +458,12 @@ public static class Scenes
             field.SetValue(custom, arr);
         }
         if (!keys.Contains("obj_weapon")) custom.weapon = Weapon(model, "cannon");
+        var die = type.GetField("effect_die");
+        if (die != null)
+        {
+            die.SetValue(custom, Go(model, "effect_die"));
+            ((GameObject)die.GetValue(custom)).SetActive(false);
+        }
         go.AddComponent<FadeObjectInOut>();
         var e = go.AddComponent<game_entity>();
         e.title = e.prefab_name = name;

@@ -111,6 +111,7 @@ namespace Server
                 try { c = http.GetContext(); }
                 catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { return; }
                 try { Handle(c); }
+                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { }  // stopped, or the client went away
                 catch (Exception e) { Console.WriteLine(e); Send(c, 500, new byte[0]); }
             }
         }

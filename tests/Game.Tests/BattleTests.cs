@@ -70,7 +70,7 @@ public class BattleTests
 	}
 
 	[Fact]
-	public void TheOtherSidesMovesAndBoostersAreReplayedAndWhenItLeavesOrNeverComesTheComputerPlaysItOrAFriendsLeavingIsAWin()
+	public void OnlineBattleReplaysTheOtherSideAndFallsBackToTheComputerOrAWin()
 	{
 		var server = new GameServer(0, Server.Program.FindData());
 		server.MatchWait[0] = 5;
