@@ -564,6 +564,10 @@ public static class Scenes
         lv.prefab_props = Props.Select(n => Prop(Child(assets, "props"), n).gameObject).ToArray();
         lv.prefab_pickups = Pickups.Select(n => Pickup(Child(assets, "pickups"), n).gameObject).ToArray();
         lv.prefab_entities = Units.Select(u => Unit(Child(assets, "units"), u.Key, u.Value).gameObject).ToArray();
+        // the soldier prefab's own stats, a rifleman's (a groundster's unit keeps them; level tiles set their own)
+        var s = lv.prefab_entities.First(g => g.name == "Soldier").GetComponent<game_entity>();
+        (s.entity_health, s.entity_health_full, s.entity_move_range, s.entity_move_range_with_weapon) = (10, 10, 3, 1);
+        (s.entity_weapon_type, s.entity_weapon_range_min, s.entity_weapon_range_max, s.entity_weapon_force_min, s.entity_weapon_force_max) = ("bullet", 1, 4, 2, 4);
         return lv.gameObject;
     }
 }

@@ -152,6 +152,7 @@ public class BoosterTests
 			Assert.Same(level.GetLocalPlayer(), unit.player);
 			Assert.Contains(unit, level.GetLocalPlayer().entities);
 			Assert.Contains(unit, level.level_entities);
+			Assert.True(unit.can_move && unit.can_damage); // the soldier prefab's own stats
 		}
 		finally { server.Stop(); }
 	}
