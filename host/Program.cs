@@ -88,8 +88,10 @@ public static class Program
     /// </summary>
     public static object Call(string type_n, string method, params string[] args)
     {
-        var target = Find(type_n);
-        var type = target.GetType();
+        var type = TypeOf(type_n.Split('#')[0]);
+        // a static class (e.g. FirebaseMessaging Receive: a push message arrives) has no component
+        var target = type.IsAbstract && type.IsSealed ? null : Find(type_n);
+        type = target?.GetType() ?? type;
         var m = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)
             .Where(x => x.Name == method && x.GetParameters().Length >= args.Length && x.GetParameters().Skip(args.Length).All(q => q.IsOptional))
             .OrderBy(x => x.GetParameters().Take(args.Length).Count(q => typeof(Component).IsAssignableFrom(q.ParameterType))).First();
@@ -101,12 +103,13 @@ public static class Program
         return r;
     }
 
+    static Type TypeOf(string name) => typeof(app).Assembly.GetType(name) ?? typeof(Engine).Assembly.GetTypes().First(t => t.Name == name);
+
     static Component Find(string type_n)
     {
         var parts = type_n.Split('#');
         int n = parts.Length > 1 ? int.Parse(parts[1]) : 1;
-        var type = typeof(app).Assembly.GetType(parts[0]) ?? typeof(Engine).Assembly.GetTypes().First(t => t.Name == parts[0]);
-        var all = UnityEngine.Object.FindObjectsOfType(type, true).Cast<Component>().ToList();
+        var all = UnityEngine.Object.FindObjectsOfType(TypeOf(parts[0]), true).Cast<Component>().ToList();
         var active = all.Where(c => c.gameObject.activeInHierarchy).ToList();
         // a button may also be wired to a panel that is hidden until that call shows it
         return (active.Count > 0 ? active : all).ElementAt(n - 1);

@@ -41,7 +41,7 @@ namespace Firebase.Messaging
         public static event EventHandler<MessageReceivedEventArgs> MessageReceived;
 
         /// The host's way to deliver a data message: raises MessageReceived on a later frame.
-        public static void Receive(IDictionary<string, string> data, string from = "stand-in")
+        public static void Receive(IDictionary<string, string> data = null, string from = "stand-in")
         {
             FirebaseMessage message = new FirebaseMessage { From = from, MessageId = "m" + (++message_count), Data = data ?? new Dictionary<string, string>() };
             Engine.Post(() => { if (MessageReceived != null) MessageReceived(null, new MessageReceivedEventArgs(message)); });
