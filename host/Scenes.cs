@@ -517,7 +517,7 @@ public static class Scenes
     static GameObject Ground(Transform parent, string name, int priority)
     {
         var g = Add<ground_base>(parent, name);
-        g.texTexture = Tex(name);
+        g.textures = new[] { Tex(name) };  // init() picks its texture from these by the seed
         g.texOverlap = Tex(name + "-overlap");
         g.overlap_priority = priority;
         Mesh(g.transform, "plane");

@@ -26,7 +26,7 @@ public class game_ui_friends_popup : MonoBehaviour {
 		ShowHide = null;
 
 		item_template.SetActive(false);
-		foreach (var it in items) DestroyImmediate(it.gameObject);
+		foreach (var it in items) Destroy(it.gameObject);
 		items = new List<game_ui_friends_item>();
 
 		foreach (Hashtable friend in vars.get_friends())

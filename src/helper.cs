@@ -107,20 +107,6 @@ public static class helper
 			return;
 		}
 
-		if (val is IList)
-		{
-			sb.Append('[');
-			bool first = true;
-			foreach (object item in (IList) val)
-			{
-				if (!first) sb.Append(',');
-				first = false;
-				json_encode_value(sb, item);
-			}
-			sb.Append(']');
-			return;
-		}
-
 		TypeCode code = Convert.GetTypeCode(val);
 		if (code >= TypeCode.SByte && code <= TypeCode.Decimal)
 		{
