@@ -204,7 +204,6 @@ public static class Scenes
         var lobby = ui.LobbyPanel.transform;
 
         ui.store = Add<game_store>(canvas, "store");
-        ui.store.rend = ui.store.gameObject.AddComponent<CanvasGroup>();
         ui.store.category_template = Add<game_product_category>(p, "store_category").gameObject;
         var item = Add<game_product_item>(p, "store_item");
         item.product_value_prefab = value;
@@ -231,7 +230,6 @@ public static class Scenes
 
         ui.product_window = Add<game_product_window>(canvas, "product_window");
         ui.product_window.product_value_prefab = value;
-        ui.product_window.rend = ui.product_window.gameObject.AddComponent<CanvasGroup>();
         ui.product_window.gameObject.AddComponent<AudioSource>();
         Add<Text>(ui.product_window.transform, "title").text = "YOU GOT";
         ui.product_banners = Add<game_product_banner>(lobby, "product_banners");
@@ -274,7 +272,6 @@ public static class Scenes
 
         var dialog = ui.level_dialog = Add<game_level_dialog>(canvas, "level_dialog");
         dialog.product_value_prefab = value;
-        dialog.wrapper = dialog.gameObject.AddComponent<CanvasGroup>();
         At(dialog, "btn_play/buy_text", "locked/locked_text", "locked/locked_no");
         dialog.locked_text.text = "REACH CAMPAIGN LEVEL";
         Labels(dialog, "to_win_title=TO WIN", "win_text=YOU WIN", "lose_text=YOU LOSE", "btn_retry=RETRY", "btn_give_up=GIVE UP",

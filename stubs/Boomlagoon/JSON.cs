@@ -97,9 +97,6 @@ namespace Boomlagoon.JSON
         public JSONObject GetObject(string key) { JSONValue v = GetValue(key); return v == null ? null : v.Obj; }
         public JSONArray GetArray(string key) { JSONValue v = GetValue(key); return v == null ? null : v.Array; }
 
-        public void Remove(string key) { int i = IndexOf(key); if (i >= 0) pairs.RemoveAt(i); }
-        public void Clear() { pairs.Clear(); }
-
         public IEnumerator<KeyValuePair<string, JSONValue>> GetEnumerator() { return pairs.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
 

@@ -11,11 +11,13 @@ namespace DigitalRuby.Threading
         /// An exception in action is logged and completion is not called.
         public static void ExecuteInBackground(Func<object> action, Action<object> completion)
         {
+            Engine.Busy(1);  // with a fixed step, frames wait for the work: it costs no game time
             Task.Run(() =>
             {
                 object result;
                 try { result = action(); }
                 catch (Exception e) { Engine.Post(() => Debug.LogException(e)); return; }
+                finally { Engine.Busy(-1); }
                 if (completion != null) Engine.Post(() => completion(result));
             });
         }

@@ -11,35 +11,32 @@ namespace Facebook.Unity
     public delegate void HideUnityDelegate(bool isUnityShown);
     public delegate void FacebookDelegate<T>(T result) where T : IResult;
 
-    public enum HttpMethod { GET, POST, DELETE }
+    public enum HttpMethod { GET }
 
     public interface IResult { string Error { get; } bool Cancelled { get; } string RawResult { get; } }
-    public interface ILoginResult : IResult { AccessToken AccessToken { get; } }
+    public interface ILoginResult : IResult { }
     public interface IGraphResult : IResult { }
     public interface IShareResult : IResult { string PostId { get; } }
-    public interface IAppRequestResult : IResult { string RequestID { get; } IEnumerable<string> To { get; } }
+    public interface IAppRequestResult : IResult { IEnumerable<string> To { get; } }
 
     class Result : ILoginResult, IGraphResult, IShareResult, IAppRequestResult
     {
         public string Error { get; set; }
         public bool Cancelled { get; set; }
         public string RawResult { get; set; }
-        public AccessToken AccessToken { get; set; }
         public string PostId { get; set; }
-        public string RequestID { get; set; }
         public IEnumerable<string> To { get; set; }
     }
 
     public class AccessToken
     {
         public static AccessToken CurrentAccessToken { get; internal set; }
-        public string TokenString { get; private set; }
         public string UserId { get; private set; }
         public IEnumerable<string> Permissions { get; private set; }
 
-        internal AccessToken(string token, string userId, IEnumerable<string> permissions)
+        internal AccessToken(string userId, IEnumerable<string> permissions)
         {
-            TokenString = token; UserId = userId; Permissions = permissions;
+            UserId = userId; Permissions = permissions;
         }
 
         public override string ToString() { return "AccessToken(" + UserId + ", " + string.Join(",", Permissions) + ")"; }
@@ -88,10 +85,8 @@ namespace Facebook.Unity
             else
             {
                 List<string> perms = permissions == null ? new List<string>() : permissions.ToList();
-                AccessToken.CurrentAccessToken = new AccessToken("token-" + UserId + "-" + (++counter), UserId, perms);
-                r.AccessToken = AccessToken.CurrentAccessToken;
-                r.RawResult = "{\"user_id\":\"" + UserId + "\",\"access_token\":\"" + r.AccessToken.TokenString
-                    + "\",\"permissions\":\"" + string.Join(",", perms) + "\"}";
+                AccessToken.CurrentAccessToken = new AccessToken(UserId, perms);
+                r.RawResult = "{\"user_id\":\"" + UserId + "\",\"permissions\":\"" + string.Join(",", perms) + "\"}";
             }
             Answer(callback, r);
         }
@@ -144,9 +139,8 @@ namespace Facebook.Unity
             else
             {
                 List<string> ids = (to ?? Friends.Keys).ToList();
-                r.RequestID = "request-" + (++counter);
                 r.To = ids;
-                r.RawResult = "{\"request\":\"" + r.RequestID + "\",\"to\":\"" + string.Join(",", ids) + "\"}";
+                r.RawResult = "{\"request\":\"request-" + (++counter) + "\",\"to\":\"" + string.Join(",", ids) + "\"}";
             }
             Answer(callback, r);
         }

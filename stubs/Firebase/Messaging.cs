@@ -28,14 +28,13 @@ namespace Firebase.Messaging
     {
         // This install's registration token.
         public static readonly string Token = "fcm-" + Guid.NewGuid().ToString("N");
-        static EventHandler<TokenReceivedEventArgs> token_handlers;
         static int message_count;
 
         /// A handler added here gets the token on a later frame.
         public static event EventHandler<TokenReceivedEventArgs> TokenReceived
         {
-            add { token_handlers += value; Engine.Post(() => value(null, new TokenReceivedEventArgs(Token))); }
-            remove { token_handlers -= value; }
+            add { Engine.Post(() => value(null, new TokenReceivedEventArgs(Token))); }
+            remove { }
         }
 
         public static event EventHandler<MessageReceivedEventArgs> MessageReceived;

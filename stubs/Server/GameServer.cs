@@ -71,18 +71,23 @@ namespace Server
                 if (kv.Key.StartsWith("product-")) products[S(kv.Value.AsObject(), "id")] = kv.Value.AsObject();
             Collect(bundle);
             if (messageFile != null) message = JsonNode.Parse(File.ReadAllText(messageFile)).AsObject();
-            if (Port == 0)
-            {
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                Port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
-            }
             relay = new Relay(TcpPort);
             TcpPort = relay.Port;
-            http = new HttpListener();
-            http.Prefixes.Add(Address + "/");
-            http.Start();
+            // port 0: a free port, probed again when another takes it before the bind
+            for (int pick = Port == 0 ? 10 : 0; ; pick--)
+            {
+                if (pick > 0)
+                {
+                    var free = new TcpListener(IPAddress.Loopback, 0);
+                    free.Start();
+                    Port = ((IPEndPoint)free.LocalEndpoint).Port;
+                    free.Stop();
+                }
+                http = new HttpListener();
+                http.Prefixes.Add(Address + "/");
+                try { http.Start(); break; }
+                catch (HttpListenerException) when (pick > 1) { }
+            }
             new Thread(Loop) { IsBackground = true }.Start();
         }
 
@@ -111,8 +116,10 @@ namespace Server
                 try { c = http.GetContext(); }
                 catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException || e is InvalidOperationException) { return; }
                 try { Handle(c); }
-                catch (Exception e) when (e is HttpListenerException || e is ObjectDisposedException) { }  // stopped, or the client went away
-                catch (Exception e) { Console.WriteLine(e); Send(c, 500, new byte[0]); }
+                catch (Exception e)
+                {
+                    try { Console.WriteLine(e); Send(c, 500, new byte[0]); } catch (Exception) { }  // stopped, or the client went away
+                }
             }
         }
 

@@ -17,7 +17,6 @@ namespace UnityEngine
     public class AudioListener : Behaviour
     {
         public static float volume = 1f;
-        public static bool pause;
     }
 
     // Playback runs on real time: a clip plays for its length divided by the pitch, unless looped.
@@ -27,29 +26,24 @@ namespace UnityEngine
         public float volume = 1f;
         public float pitch = 1f;
         public bool loop;
-        public bool mute;
         public bool playOnAwake = true;
-        public float spatialBlend;
         public int priority = 128;
-        bool playing, paused;
-        float start, pausedAt, oneShotEnd = -1f;
+        bool playing;
+        float start, oneShotEnd = -1f;
         internal AudioClip lastOneShot;
 
         static float Now => Time.realtimeSinceStartup;
         float Duration => clip == null ? 0f : clip.length / Math.Max(Math.Abs(pitch), 1e-6f);
-        float Elapsed => (paused ? pausedAt : Now) - start;
+        float Elapsed => Now - start;
 
-        public bool isPlaying => !paused && ((playing && (loop ? clip != null : Elapsed < Duration)) || Now < oneShotEnd);
+        public bool isPlaying => (playing && (loop ? clip != null : Elapsed < Duration)) || Now < oneShotEnd;
         public float time
         {
             get { if (!playing || clip == null || clip.length <= 0) return 0f; float t = Elapsed * Math.Abs(pitch); return loop ? t % clip.length : Math.Min(t, clip.length); }
-            set { float t = Math.Max(0f, value) / Math.Max(Math.Abs(pitch), 1e-6f); start = (paused ? pausedAt : Now) - t; }
+            set { float t = Math.Max(0f, value) / Math.Max(Math.Abs(pitch), 1e-6f); start = Now - t; }
         }
-        public void Play() { if (clip == null) return; playing = true; paused = false; start = Now; }
-        public void PlayDelayed(float delay) { if (clip == null) return; playing = true; paused = false; start = Now + delay; }
+        public void Play() { if (clip == null) return; playing = true; start = Now; }
         public void PlayOneShot(AudioClip c, float volumeScale = 1f) { if (c == null) return; lastOneShot = c; oneShotEnd = Math.Max(oneShotEnd, Now + c.length / Math.Max(Math.Abs(pitch), 1e-6f)); }
-        public void Stop() { playing = false; paused = false; oneShotEnd = -1f; }
-        public void Pause() { if (!paused && playing) { paused = true; pausedAt = Now; } }
-        public void UnPause() { if (paused) { paused = false; start += Now - pausedAt; } }
+        public void Stop() { playing = false; oneShotEnd = -1f; }
     }
 }

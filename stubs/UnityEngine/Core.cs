@@ -13,14 +13,12 @@ namespace UnityEngine
     {
         public static float time => (float)Engine.time;
         public static float deltaTime => Engine.deltaTime;
-        public static float smoothDeltaTime => Engine.deltaTime;
         public static float unscaledDeltaTime => Engine.unscaledDeltaTime;
         public static float unscaledTime => (float)Engine.unscaledTime;
         public static float realtimeSinceStartup => Engine.realtime;
         public static float timeSinceLevelLoad => (float)(Engine.time - Engine.levelLoadTime);
         public static int frameCount => Engine.frameCount;
         public static float timeScale { get => Engine.timeScale; set => Engine.timeScale = value; }
-        public static float fixedDeltaTime = 0.02f;
     }
 
     public enum KeyCode
@@ -38,7 +36,7 @@ namespace UnityEngine
     public struct Touch
     {
         public int fingerId, tapCount;
-        public Vector2 position, deltaPosition;
+        public Vector2 position;
         public TouchPhase phase;
     }
 
@@ -46,21 +44,17 @@ namespace UnityEngine
     public static class Input
     {
         public static Vector3 mousePosition => Engine.mouse;
-        public static bool GetKey(KeyCode key) => Engine.keysHeld.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Engine.keysDown.Contains(key);
         public static bool GetKeyUp(KeyCode key) => Engine.keysUp.Contains(key);
         public static bool GetMouseButton(int button) => button == 0 && Engine.mouseHeld;
         public static bool GetMouseButtonDown(int button) => button == 0 && Engine.mouseDown;
         public static bool GetMouseButtonUp(int button) => button == 0 && Engine.mouseUp;
-        public static bool anyKey => Engine.keysHeld.Count > 0 || Engine.mouseHeld;
-        public static bool anyKeyDown => Engine.keysDown.Count > 0 || Engine.mouseDown;
         public static int touchCount => Engine.mouseHeld || Engine.mouseUp ? 1 : 0;
         public static Touch GetTouch(int index)
         {
             if (index >= touchCount) throw new ArgumentException("Index out of bounds.");
             return new Touch { position = Engine.mouse, tapCount = 1, phase = Engine.mouseDown ? TouchPhase.Began : Engine.mouseUp ? TouchPhase.Ended : TouchPhase.Stationary };
         }
-        public static Touch[] touches => touchCount == 0 ? new Touch[0] : new[] { GetTouch(0) };
     }
 
     public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
@@ -190,17 +184,13 @@ namespace UnityEngine
     // To stdout and Engine.Logged.
     public static class Debug
     {
-        public static bool isDebugBuild => true;
         static string Text(object m) => m?.ToString() ?? "Null";
         public static void Log(object message) => Engine.Log(Text(message));
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
         public static void LogWarning(object message) => Engine.Log("Warning: " + Text(message));
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
         public static void LogError(object message) => Engine.Log("Error: " + Text(message));
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
         public static void LogException(Exception exception) => Engine.Log("Exception: " + exception);
         public static void LogException(Exception exception, Object context) => LogException(exception);
         public static void Assert(bool condition) { if (!condition) LogError("Assertion failed"); }
@@ -236,7 +226,6 @@ namespace UnityEngine
         public static void SetFloat(string key, float value) => Data[key] = value;
         public static void SetString(string key, string value) => Data[key] = value ?? "";
         public static bool HasKey(string key) => Data.ContainsKey(key);
-        public static void DeleteKey(string key) => Data.Remove(key);
         public static void DeleteAll() => Data.Clear();
         public static void Save()
         {

@@ -48,7 +48,7 @@ namespace UnityEngine
         internal static float realtime => (float)(FixedDeltaTime > 0 ? unscaledTime : unscaledTime + clock.Elapsed.TotalSeconds - lastFrameReal);
 
         // input for the frame
-        internal static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>(), keysUp = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>(), keysUp = new HashSet<KeyCode>();
         internal static bool mouseHeld, mouseDown, mouseUp;
         internal static Vector3 mouse;
         static readonly List<Action> inputQueue = new List<Action>();
@@ -60,7 +60,7 @@ namespace UnityEngine
             objects.Clear(); behaviours.Clear(); starts.Clear(); coroutines.Clear(); invokes.Clear(); destroys.Clear(); loads.Clear();
             while (posts.TryDequeue(out _)) { }
             lock (inputQueue) inputQueue.Clear();
-            later.Clear(); keysHeld.Clear(); keysDown.Clear(); keysUp.Clear();
+            later.Clear(); keysDown.Clear(); keysUp.Clear();
             mouseHeld = mouseDown = mouseUp = false; mouse = Vector3.zero;
             scenes.Clear(); sceneNames.Clear(); sceneName = "";
             FixedDeltaTime = 0;
@@ -145,7 +145,7 @@ namespace UnityEngine
 
         // ---- input ----
         static void Queue(Action a) { lock (inputQueue) inputQueue.Add(a); }
-        public static void KeyDown(KeyCode k) => Queue(() => { keysDown.Add(k); keysHeld.Add(k); later.Add(() => { keysHeld.Remove(k); keysUp.Add(k); }); });
+        public static void KeyDown(KeyCode k) => Queue(() => { keysDown.Add(k); later.Add(() => keysUp.Add(k)); });
         public static void MouseDown(Vector2 p) => Queue(() => { mouse = p; mouseDown = mouseHeld = true; });
         public static void MouseMove(Vector2 p) => Queue(() => mouse = p);
         public static void MouseUp(Vector2 p) => Queue(() => { mouse = p; mouseUp = true; mouseHeld = false; });

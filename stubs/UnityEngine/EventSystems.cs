@@ -17,31 +17,19 @@ namespace UnityEngine.EventSystems
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
         public bool IsPointerOverGameObject() => false;
-        public bool IsPointerOverGameObject(int pointerId) => false;
         public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
     }
 
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position, pressPosition, delta;
-        public int pointerId, clickCount;
-        public InputButton button;
+        public Vector2 position;
     }
 
-    public struct RaycastResult
-    {
-        public GameObject gameObject;
-        public float distance;
-        public Vector2 screenPosition;
-        public bool isValid => gameObject != null;
-    }
+    public struct RaycastResult { }
 }

@@ -129,13 +129,6 @@ namespace UnityEngine
             Read(json, ref obj);
             return obj;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (string.IsNullOrWhiteSpace(json)) return;
-            object obj = objectToOverwrite;
-            Read(json, ref obj);
-        }
 
         static void Read(string json, ref object obj)
         {

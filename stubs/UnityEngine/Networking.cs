@@ -91,17 +91,12 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool isDone { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public ulong downloadedBytes => (ulong)(downloadHandler?.bytes?.Length ?? 0);
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
 
         public UnityWebRequest() { method = kHttpVerbGET; }
         public UnityWebRequest(string url) : this() { this.url = url; }
@@ -120,9 +115,7 @@ namespace UnityEngine.Networking
             if (op != null) throw new InvalidOperationException("UnityWebRequest has already been sent and its request headers cannot be altered");
             reqHeaders[name] = value;
         }
-        public string GetRequestHeader(string name) => reqHeaders.TryGetValue(name, out var v) ? v : null;
         public string GetResponseHeader(string name) => respHeaders != null && respHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => respHeaders == null ? null : new Dictionary<string, string>(respHeaders);
 
         // A host named in Engine.HostMap is sent to its mapped base address, keeping path and query.
         internal static string Target(string url)

@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, BGRA32 = 14 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
     // Pixels are kept bottom row first, as Unity addresses them.
@@ -17,9 +16,7 @@ namespace UnityEngine
         internal int w, h;
         public virtual int width { get => w; set => throw new NotSupportedException("width is read-only"); }
         public virtual int height { get => h; set => throw new NotSupportedException("height is read-only"); }
-        public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode = TextureWrapMode.Repeat;
-        public int anisoLevel = 1;
         internal void Alloc(int width, int height) { w = width; h = height; px = new Color32[width * height]; }
     }
 
@@ -27,16 +24,10 @@ namespace UnityEngine
     {
         bool readable = true;
         public TextureFormat format { get; private set; } = TextureFormat.RGBA32;
-        public bool isReadable => readable;
         internal Texture2D() { Alloc(2, 2); }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { format = textureFormat; Alloc(width, height); }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
-
-        static Texture2D white, black;
-        public static Texture2D whiteTexture { get { if (white == null) { white = new Texture2D(4, 4); white.Fill(Color.white); } return white; } }
-        public static Texture2D blackTexture { get { if (black == null) { black = new Texture2D(4, 4); black.Fill(Color.black); } return black; } }
-        void Fill(Color c) { Color32 v = c; for (int i = 0; i < px.Length; i++) px[i] = v; }
 
         void Readable() { if (!readable) throw new ArgumentException($"Texture '{name}' is not readable, the texture memory can not be accessed from scripts. You can make the texture readable in the Texture Import Settings."); }
         int Index(int x, int y)
@@ -47,15 +38,6 @@ namespace UnityEngine
         }
         public Color GetPixel(int x, int y) { Readable(); return w == 0 || h == 0 ? Color.clear : (Color)px[Index(x, y)]; }
         public void SetPixel(int x, int y, Color c) { Readable(); if (x >= 0 && y >= 0 && x < w && y < h) px[y * w + x] = c; }
-        public Color GetPixelBilinear(float u, float v)
-        {
-            Readable();
-            float fx = u * w - 0.5f, fy = v * h - 0.5f;
-            int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
-            float tx = fx - x0, ty = fy - y0;
-            Color a = Color.Lerp(px[Index(x0, y0)], px[Index(x0 + 1, y0)], tx), b = Color.Lerp(px[Index(x0, y0 + 1)], px[Index(x0 + 1, y0 + 1)], tx);
-            return Color.Lerp(a, b, ty);
-        }
         public Color[] GetPixels() => GetPixels(0, 0, w, h);
         public Color[] GetPixels(int x, int y, int bw, int bh)
         {
@@ -83,7 +65,6 @@ namespace UnityEngine
         // Only the size changes; the pixels are left blank, as Unity leaves them undefined.
         public bool Resize(int width, int height) { Alloc(width, height); return true; }
         public bool Resize(int width, int height, TextureFormat textureFormat, bool hasMipMap) { format = textureFormat; return Resize(width, height); }
-        public bool Reinitialize(int width, int height) => Resize(width, height);
 
         // Decodes PNG/JPEG bytes into the texture and takes the image's size.
         public bool LoadImage(byte[] data, bool markNonReadable = false)
@@ -123,13 +104,6 @@ namespace UnityEngine
             new StbImageWriteSharp.ImageWriter().WritePng(d, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms);
             return ms.ToArray();
         }
-        public byte[] EncodeToJPG(int quality = 75)
-        {
-            var d = TopDown();
-            using var ms = new MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WriteJpg(d, w, h, StbImageWriteSharp.ColorComponents.RedGreenBlueAlpha, ms, quality);
-            return ms.ToArray();
-        }
 
         // Copies a block of the active render texture (the blank screen when none is active).
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
@@ -152,15 +126,12 @@ namespace UnityEngine
         public static RenderTexture active;
         public int depth;
         public RenderTextureFormat format = RenderTextureFormat.Default;
-        bool created;
         internal RenderTexture() { }
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.depth = depth; this.format = format; Alloc(width, height); }
         public override int width { get => w; set => Alloc(value, h); }
         public override int height { get => h; set => Alloc(w, value); }
-        public bool Create() { created = true; return true; }
-        public bool IsCreated() => created;
-        public void Release() { created = false; px = new Color32[w * h]; }
+        public void Release() { px = new Color32[w * h]; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { if (temp != null) temp.Release(); }
     }
@@ -217,18 +188,12 @@ namespace UnityEngine
         public Texture GetTexture(string name) => Get(name) as Texture;
     }
 
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-
     // material/materials hand out this renderer's own copies the first time, as Unity does.
     public class Renderer : Component
     {
         Material[] shared;
         bool instanced;
         public bool enabled = true;
-        public bool receiveShadows = true;
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public int sortingOrder;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         Material[] Shared() => shared ??= new[] { new Material(Shader.Find("Standard")) { name = "Default-Material" } };
         public Material sharedMaterial { get => Shared().Length > 0 ? shared[0] : null; set { Shared(); if (shared.Length == 0) shared = new Material[1]; shared[0] = value; instanced = false; } }
         public Material[] sharedMaterials { get => (Material[])Shared().Clone(); set { shared = (Material[])value.Clone(); instanced = false; } }
@@ -250,9 +215,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
-
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Camera : Behaviour
     {
@@ -261,9 +223,6 @@ namespace UnityEngine
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f, farClipPlane = 1000f;
         public float depth;
-        public int cullingMask = -1;
-        public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
-        public Color backgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -297,28 +256,21 @@ namespace UnityEngine
             return new Ray(near, dir);
         }
         public Vector3 ScreenToWorldPoint(Vector3 pos) => transform.position + transform.rotation * Local(pos);
-        public Vector3 ViewportToWorldPoint(Vector3 v) => ScreenToWorldPoint(new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z));
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             Vector3 l = Quaternion.Inverse(transform.rotation) * (p - transform.position);
             float hx = orthographic ? orthographicSize * aspect : TanHalf * aspect * l.z, hy = orthographic ? orthographicSize : TanHalf * l.z;
             return new Vector3((l.x / hx + 1f) * 0.5f * pixelWidth, (l.y / hy + 1f) * 0.5f * pixelHeight, l.z);
         }
-        public Vector3 WorldToViewportPoint(Vector3 p) { var s = WorldToScreenPoint(p); return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z); }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
 
     public class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
         public float intensity = 1f;
-        public float range = 10f;
-        public float spotAngle = 30f;
-        public LightShadows shadows = LightShadows.None;
-        public float shadowStrength = 1f;
     }
 
     public static class Graphics
@@ -338,9 +290,6 @@ namespace UnityEngine
     {
         public string text = "";
         public Color color = Color.white;
-        public int fontSize;
-        public float characterSize = 1f;
-        public TextAnchor anchor = TextAnchor.UpperLeft;
     }
 
     public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
@@ -370,10 +319,10 @@ namespace UnityEngine
         [Serializable] internal class State
         {
             public float duration = 5f, simulationSpeed = 1f, gravityModifier;
-            public bool loop = true, playOnAwake = true, emissionEnabled = true, colorEnabled;
+            public bool loop = true, playOnAwake = true, colorEnabled;
             public int maxParticles = 1000;
             public MinMaxGradient startColor = Color.white, colorOverLifetime = Color.white;
-            public MinMaxCurve startSize = 1f, startSpeed = 5f, startLifetime = 5f, startRotation = 0f, rateOverTime = 10f;
+            public MinMaxCurve startSize = 1f, startSpeed = 5f, startLifetime = 5f, startRotation = 0f;
         }
         internal State s = new State();
         public struct MainModule
@@ -391,12 +340,6 @@ namespace UnityEngine
             public MinMaxCurve startRotation { get => s.startRotation; set => s.startRotation = value; }
             public MinMaxCurve gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value.constant; }
         }
-        public struct EmissionModule
-        {
-            internal State s;
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-        }
         public struct ColorOverLifetimeModule
         {
             internal State s;
@@ -404,7 +347,6 @@ namespace UnityEngine
             public MinMaxGradient color { get => s.colorOverLifetime; set => s.colorOverLifetime = value; }
         }
         public MainModule main => new MainModule { s = s };
-        public EmissionModule emission => new EmissionModule { s = s };
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { s = s };
 
         bool playing, paused;
@@ -412,15 +354,11 @@ namespace UnityEngine
         public int particleCount { get; private set; }
         public bool isPlaying => playing && !paused;
         public bool isPaused => paused;
-        public bool isStopped => !playing && !paused;
-        public bool isEmitting => playing && !paused;
         IEnumerable<ParticleSystem> With(bool children) => children ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var p in With(withChildren)) { p.playing = true; p.paused = false; } }
         public void Pause(bool withChildren = true) { foreach (var p in With(withChildren)) if (p.playing) p.paused = true; }
         public void Stop(bool withChildren = true) { foreach (var p in With(withChildren)) { p.playing = false; p.paused = false; p.time = 0; } }
         public void Clear(bool withChildren = true) { foreach (var p in With(withChildren)) p.particleCount = 0; }
-        public void Emit(int count) { particleCount = Math.Min(s.maxParticles, particleCount + count); }
-        public bool IsAlive(bool withChildren = true) { foreach (var p in With(withChildren)) if (p.playing || p.particleCount > 0) return true; return false; }
     }
 
     public class RuntimeAnimatorController : Object { }
@@ -436,18 +374,11 @@ namespace UnityEngine
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed = 1f;
         public AnimatorUpdateMode updateMode = AnimatorUpdateMode.Normal;
-        public bool applyRootMotion;
         public void SetTrigger(string name) { param[name] = true; lastTrigger = name; }
-        public void ResetTrigger(string name) => param[name] = false;
         public void SetBool(string name, bool v) => param[name] = v;
-        public bool GetBool(string name) => param.TryGetValue(name, out var v) && v is bool b && b;
         public void SetFloat(string name, float v) => param[name] = v;
         public float GetFloat(string name) => param.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int v) => param[name] = v;
-        public int GetInteger(string name) => param.TryGetValue(name, out var v) && v is int i ? i : 0;
         public void Play(string stateName, int layer = -1, float normalizedTime = 0f) { state = stateName; stateTime = normalizedTime; }
-        public void CrossFade(string stateName, float transitionDuration, int layer = -1, float normalizedTime = 0f) => Play(stateName, layer, normalizedTime);
         public void Update(float deltaTime) { stateTime += deltaTime * speed; }
-        public void Rebind() { param.Clear(); state = null; stateTime = 0; }
     }
 }

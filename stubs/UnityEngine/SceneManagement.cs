@@ -8,8 +8,6 @@ namespace UnityEngine.SceneManagement
         internal Scene(string name, int buildIndex) { this.name = name; this.buildIndex = buildIndex; }
         public string name { get; }
         public int buildIndex { get; }
-        public bool isLoaded => !string.IsNullOrEmpty(name);
-        public bool IsValid() => !string.IsNullOrEmpty(name);
     }
 
     // LoadScene called during a frame loads at the end of that frame (outside a frame, at once); LoadSceneAsync on a later frame.

@@ -27,7 +27,6 @@ namespace UnityEngine.Video
         public float playbackSpeed = 1f;
         public VideoRenderMode renderMode = VideoRenderMode.CameraFarPlane;
         public RenderTexture targetTexture { get; set; }
-        public Camera targetCamera { get; set; }
         public double time { get; set; }
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }

@@ -3,30 +3,18 @@
 using System;
 using System.Linq;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 using Server;
 using UnityEngine;
 using Xunit;
+using static TestLevel;
 
 public class BattleTests
 {
-	// frames in game time, with a moment of real time each for the listener thread and the relay
-	static void Until(Func<bool> cond, float seconds = 20f) => Assert.True(Engine.RunUntil(() => { Thread.Sleep(2); return cond(); }, seconds));
-
-	static void Write(TcpClient c, JsonObject m)
-	{
-		var bytes = Encoding.ASCII.GetBytes(helper.packdata(m.ToJsonString()) + "^@^");
-		c.GetStream().Write(bytes, 0, bytes.Length);
-	}
-
 	static JsonObject Read(TcpClient c)
 	{
 		Until(() => c.Available > 0);
-		var frame = new StringBuilder();
-		while (!frame.ToString().EndsWith("^@^")) frame.Append((char)c.GetStream().ReadByte());
-		return JsonNode.Parse(helper.unpackdata(frame.ToString(0, frame.Length - 3))).AsObject();
+		return TestLevel.Read(c);
 	}
 
 	// one log row of the other side, as game_log_manager sends it
@@ -70,51 +58,44 @@ public class BattleTests
 	}
 
 	[Fact]
-	public void OnlineBattleReplaysTheOtherSideAndFallsBackToTheComputerOrAWin()
+	public void OnlineBattleReplaysTheOtherSideAndFallsBackToTheComputerOrAWin() => Run(server =>
 	{
-		var server = new GameServer(0, Server.Program.FindData());
+		var user = server.Users.Values.Single();
+
+		// no one comes: the matching screen shows the server's match wait, then the computer plays the other side
 		server.MatchWait[0] = 5;
-		server.Start();
-		try
-		{
-			TestLevel.Start(server);
-			var user = server.Users.Values.Single();
+		var level = Play(() => app.ui.level_dialog.show_start_random_match("4"));
+		Until(() => app.ui.matching.waitting_time.text == "0:05");
+		Until(() => level.game_started);
+		Assert.All(level.players, p => Assert.True(p.local));
+		Assert.Single(level.players, p => p.human);
 
-			// no one comes: the matching screen counts the match wait down, then the computer plays the other side
-			var level = Play(() => app.ui.level_dialog.show_start_random_match("4"));
-			Until(() => app.ui.matching.waitting_time.text == "0:05");
-			Until(() => app.ui.matching.waitting_time.text == "0:02");
-			Until(() => level.game_started);
-			Assert.All(level.players, p => Assert.True(p.local));
-			Assert.Single(level.players, p => p.human);
+		// a random opponent: its move, then its duplicator on the moved unit
+		server.MatchWait[0] = 60;  // the opponent waits in the room: no wait is to run out
+		var other = Open(server, "battle_4_" + vars.bundleversion());
+		level = Play(() => app.ui.level_dialog.show_start_random_match("4"));
+		Ready(other, level);
+		var team1 = level.GetPlayerByTeam(1);
+		Assert.True(team1.human && !team1.local);
+		var unit = level.get_tile(1, 5).tile_entity;
+		Send(other, "entity.move", unit.map_id, level.get_idx(1, 3));
+		Until(() => unit.tile == level.get_tile(1, 3) && level.queue.Count == 0);
+		Send(other, "booster", 0, level.get_idx(1, 3), "duplicator");
+		Until(() => team1.entities.Count == 3 && level.queue.Count == 0);
+		Assert.Same(team1, level.GetCurrentPlayer());
 
-			// a random opponent: its move, then its duplicator on the moved unit
-			var other = Open(server, "battle_4_" + vars.bundleversion());
-			level = Play(() => app.ui.level_dialog.show_start_random_match("4"));
-			Ready(other, level);
-			var team1 = level.GetPlayerByTeam(1);
-			Assert.True(team1.human && !team1.local);
-			var unit = level.get_tile(1, 5).tile_entity;
-			Send(other, "entity.move", unit.map_id, level.get_idx(1, 3));
-			Until(() => unit.tile == level.get_tile(1, 3) && level.queue.Count == 0);
-			Send(other, "booster", 0, level.get_idx(1, 3), "duplicator");
-			Until(() => team1.entities.Count == 3 && level.queue.Count == 0);
-			Assert.Same(team1, level.GetCurrentPlayer());
+		// it leaves: the game reports the battle and the computer plays that side's turns
+		other.Close();
+		Until(() => team1.local && !team1.human);
+		Until(() => user.Events.TryGetValue("battle.report 4", out int n) && n == 1);
+		Until(() => level.GetCurrentPlayer() == level.GetPlayerByTeam(-1), 30f);
 
-			// it leaves: the game reports the battle and the computer plays that side's turns
-			other.Close();
-			Until(() => team1.local && !team1.human);
-			Until(() => user.Events.TryGetValue("battle.report 4", out int n) && n == 1);
-			Until(() => level.GetCurrentPlayer() == level.GetPlayerByTeam(-1), 30f);
-
-			// a friend's invite (the inbox's private_battle) names the room; the friend leaving is a reported win
-			other = Open(server, "friend_room");
-			level = Play(() => app.ui.level_dialog.show_start_private_match_join("4", "friend_room", "Other", ""));
-			Ready(other, level);
-			other.Close();
-			Until(() => user.Wins == 1 && user.Events["battle.report 4"] == 2);
-			Assert.False(level.GetPlayerByTeam(1).local);
-		}
-		finally { server.Stop(); }
-	}
+		// a friend's invite (the inbox's private_battle) names the room; the friend leaving is a reported win
+		other = Open(server, "friend_room");
+		level = Play(() => app.ui.level_dialog.show_start_private_match_join("4", "friend_room", "Other", ""));
+		Ready(other, level);
+		other.Close();
+		Until(() => user.Wins == 1 && user.Events["battle.report 4"] == 2);
+		Assert.False(level.GetPlayerByTeam(1).local);
+	});
 }

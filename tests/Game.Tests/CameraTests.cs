@@ -1,9 +1,4 @@
-using System;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using Server;
 using UnityEngine;
 using Xunit;
 
@@ -54,42 +49,32 @@ public class CameraTests
 
     // the first tap selects the soldier (the hero, out of reach of 4,2, is selected at the start), the second moves it
     [Fact]
-    public void TapsSelectAUnitAndMoveIt()
+    public void TapsSelectAUnitAndMoveIt() => TestLevel.Run(_ =>
     {
-        var server = TestLevel.Start();
-        try
-        {
-            var level = TestLevel.Load();
-            var unit = level.get_tile(4, 0).tile_entity;
-            TestLevel.Tap(level, 4, 0);
-            TestLevel.Tap(level, 4, 2);
-            Assert.True(Engine.RunUntil(() => unit.tile == level.get_tile(4, 2), 5f));
-        }
-        finally { server.Stop(); }
-    }
+        var level = TestLevel.Load();
+        var unit = level.get_tile(4, 0).tile_entity;
+        TestLevel.Tap(level, 4, 0);
+        TestLevel.Tap(level, 4, 2);
+        Assert.True(Engine.RunUntil(() => unit.tile == level.get_tile(4, 2), 5f));
+    });
 
     // a drag from the soldier moves the view; had its release clicked, the soldier would be selected and the tap would move it
     [Fact]
-    public void ADragMovesTheViewAndDoesNotClick()
+    public void ADragMovesTheViewAndDoesNotClick() => TestLevel.Run(_ =>
     {
-        var server = TestLevel.Start();
-        try
-        {
-            var level = TestLevel.Load();
-            var unit = level.get_tile(4, 0).tile_entity;
-            var centre = level.cam.getCenter();
-            var p = TestLevel.Screen(level, 4, 0);
-            Engine.MouseDown(p);
-            Engine.Frame();
-            Engine.MouseMove(p + new Vector2(-60, 0));
-            Engine.Frame();
-            Engine.MouseUp(p + new Vector2(-60, 0));
-            Engine.RunFor(0.5f);
-            Assert.True(Vector3.Distance(centre, level.cam.getCenter()) > 0.5f);
-            TestLevel.Tap(level, 4, 2);
-            Engine.RunFor(2f);
-            Assert.Equal(level.get_tile(4, 0), unit.tile);
-        }
-        finally { server.Stop(); }
-    }
+        var level = TestLevel.Load();
+        var unit = level.get_tile(4, 0).tile_entity;
+        var centre = level.cam.getCenter();
+        var p = TestLevel.Screen(level, 4, 0);
+        Engine.MouseDown(p);
+        Engine.Frame();
+        Engine.MouseMove(p + new Vector2(-60, 0));
+        Engine.Frame();
+        Engine.MouseUp(p + new Vector2(-60, 0));
+        Engine.RunFor(0.5f);
+        Assert.True(Vector3.Distance(centre, level.cam.getCenter()) > 0.5f);
+        TestLevel.Tap(level, 4, 2);
+        Engine.RunFor(2f);
+        Assert.Equal(level.get_tile(4, 0), unit.tile);
+    });
 }

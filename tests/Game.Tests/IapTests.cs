@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Threading.Tasks;
 using Boomlagoon.JSON;
 using Purchasing;
@@ -14,25 +12,14 @@ using Xunit;
 
 // In-app purchases (issue 8): the bundle's iap products registered with the store stand-in, its unpaid
 // answer ending in the buyer's error path, and a paid answer (set by the test) posting the receipt.
-public class IapTests
+public class IapTests : IDisposable
 {
-	static T Panel<T>(string name) where T : MonoBehaviour
-	{
-		var go = new GameObject(name);
-		var panel = go.AddComponent<T>();
-		Engine.Fill(go);
-		return panel;
-	}
-
 	static string Row(string json) => "\"" + helper.packdata(json) + "\"";
 
 	// The app object as the scene holds it, without its Start (no sign-in): the test does that part.
-	static void Setup()
+	public IapTests()
 	{
-		Engine.PersistentDataPath = Path.Combine(Path.GetTempPath(), "iap-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(Engine.PersistentDataPath);
-		Engine.Reset();
-		Engine.FixedDeltaTime = 0.05f;
+		TestLevel.Blank();
 		Store.test_pays = false;
 
 		var root = new GameObject("app");
@@ -42,10 +29,10 @@ public class IapTests
 		root.AddComponent<game_facebook>();
 		root.AddComponent<game_remote_log>();
 		root.AddComponent<app>().enabled = false;
-		app.ui = Panel<game_ui>("ui");
-		app.ui.loader = Panel<game_ui_loader>("loader");
-		app.ui.miniloader = Panel<game_ui_miniloader>("miniloader");
-		app.ui.minierror = Panel<game_ui_minierror>("minierror");
+		app.ui = TestLevel.Panel<game_ui>("ui");
+		app.ui.loader = TestLevel.Panel<game_ui_loader>("loader");
+		app.ui.miniloader = TestLevel.Panel<game_ui_miniloader>("miniloader");
+		app.ui.minierror = TestLevel.Panel<game_ui_minierror>("minierror");
 		app.ui.minierror.gameObject.SetActive(false);
 
 		string pass = "{\"id\":6,\"code\":\"product-6\",\"cost_type\":\"iap\",\"cost_code\":\"level_pass\",\"cost_amount\":99,\"platform_android\":1}";
@@ -59,16 +46,11 @@ public class IapTests
 		app.iap.InitializePurchasing();
 	}
 
-	static void Until(Func<bool> done)
-	{
-		var clock = Stopwatch.StartNew();
-		while (!done() && clock.Elapsed.TotalSeconds < 10) { Engine.Frame(); Thread.Sleep(5); }
-	}
+	public void Dispose() => TestLevel.End();
 
 	[Fact]
 	public void Store_knows_the_bundle_products_and_an_unpaid_answer_ends_in_the_error()
 	{
-		Setup();
 		Assert.Equal("$1.99", app.iap.GetPriceFromCode("gold_pack"));
 		Assert.True(app.iap.isValidCode("level_pass"));
 		Assert.Equal("$0.99", app.iap.GetPriceFromCode("level_pass"));
@@ -77,14 +59,13 @@ public class IapTests
 		var product = new game_product();
 		product.load_by_id("5");
 		Assert.True(product.buy());
-		Until(() => app.ui.minierror.gameObject.activeSelf);
+		TestLevel.Until(() => app.ui.minierror.gameObject.activeSelf);
 		Assert.Equal("Ooops! Something went wrong!", app.ui.minierror.text.text);
 	}
 
 	[Fact]
 	public void A_paid_answer_posts_the_receipt_with_buy_product()
 	{
-		Setup();
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
 		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -116,7 +97,7 @@ public class IapTests
 			var product = new game_product();
 			product.load_by_id("5");
 			Assert.True(product.buy());
-			Until(() => { lock (posts) return posts.Count > 0; });
+			TestLevel.Until(() => { lock (posts) return posts.Count > 0; });
 
 			JSONObject post = JSONObject.Parse(posts[0]);
 			Assert.Equal("buy.product", post.GetString("action"));

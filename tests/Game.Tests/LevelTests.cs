@@ -6,59 +6,54 @@ using Xunit;
 public class LevelTests
 {
     [Fact]
-    public void AStoryLevelPlayedByTapsIsWonAndRaisesTheCampaign()
+    public void AStoryLevelPlayedByTapsIsWonAndRaisesTheCampaign() => TestLevel.Run(server =>
     {
-        var server = TestLevel.Start();
-        try
+        // the hero carries a heavy rocket launcher (a hero weapon, as a product gives): one shot kills
+        app.hero.set_weapon("RocketLauncher", "missile", "damage", 1, 10, 20, 20, 0);
+        int campaign = vars.campaign_level(-1);
+        app.LoadLevel("2", "story", "2");
+        Assert.True(Engine.RunUntil(() => app.instance.current_level != null && app.instance.current_level.game_started, 20f));
+        var level = app.instance.current_level;
+        app.ui.button_skip_story_click();
+
+        // "Bridge": shoot the enemies with the hero, walk the engineer to the rescue tile
+        var hero = level.level_entities.Single(e => e.hero);
+        var engineer = level.level_entities.Single(e => e.team == 1 && !e.hero);
+        var rescue = level.level_tiles.Single(t => t.rescue_times > 0);
+        bool computer_played = false;
+        for (int turn = 0; turn < 40 && !engineer.rescued; turn++)
         {
-            // the hero carries a heavy rocket launcher (a hero weapon, as a product gives): one shot kills
-            app.hero.set_weapon("RocketLauncher", "missile", "damage", 1, 10, 20, 20, 0);
-            int campaign = vars.campaign_level(-1);
-            app.LoadLevel("2", "story", "2");
-            Assert.True(Engine.RunUntil(() => app.instance.current_level != null && app.instance.current_level.game_started, 20f));
-            var level = app.instance.current_level;
-            app.ui.button_skip_story_click();
-
-            // "Bridge": shoot the enemies with the hero, walk the engineer to the rescue tile
-            var hero = level.level_entities.Single(e => e.hero);
-            var engineer = level.level_entities.Single(e => e.team == 1 && !e.hero);
-            var rescue = level.level_tiles.Single(t => t.rescue_times > 0);
-            bool computer_played = false;
-            for (int turn = 0; turn < 40 && !engineer.rescued; turn++)
+            // the player's turn (the computer's thinks on its own thread): the level takes taps
+            TestLevel.Until(() =>
             {
-                // the player's turn: the level takes taps
-                Assert.True(Engine.RunUntil(() =>
-                {
-                    computer_played |= level.GetCurrentPlayer()?.team == -1;
-                    return level.cam.draggable && level.queue.Count == 0 && level.GetCurrentPlayer() == level.GetLocalPlayer();
-                }, 60f));
-                var enemy = level.level_entities.FirstOrDefault(e => e.alive && e.team == -1);
-                if (enemy && !hero.turn_used_this_round)
-                {
-                    Tap(level, hero.tile);
-                    Tap(level, enemy.tile, 0.25f);  // the tile's attack half
-                }
-                else if (!engineer.turn_used_this_round)
-                {
-                    Tap(level, engineer.tile);
-                    Tap(level, level.level_tiles.Where(t => !t.tile_entity && !t.tile_unit && level.tile_distance(t, engineer.tile) <= engineer.entity_move_range)
-                        .OrderBy(t => level.tile_distance(t, rescue)).First());
-                }
-                else
-                {
-                    Tap(level, hero.tile);
-                    level.button_unit_skip();
-                }
+                computer_played |= level.GetCurrentPlayer()?.team == -1;
+                return level.cam.draggable && level.queue.Count == 0 && level.GetCurrentPlayer() == level.GetLocalPlayer();
+            }, 60f);
+            var enemy = level.level_entities.FirstOrDefault(e => e.alive && e.team == -1);
+            if (enemy && !hero.turn_used_this_round)
+            {
+                Tap(level, hero.tile);
+                Tap(level, enemy.tile, 0.25f);  // the tile's attack half
             }
-
-            Assert.True(Engine.RunUntil(() => app.ui.level_dialog.gameObject.activeSelf, 10f));
-            Assert.True(app.ui.level_dialog.win_text.activeSelf);
-            Assert.True(computer_played);
-            Assert.True(vars.campaign_level(-1) > campaign);
-            Engine.RunFor(1f);  // the win's reports reach the server before it stops
+            else if (!engineer.turn_used_this_round)
+            {
+                Tap(level, engineer.tile);
+                Tap(level, level.level_tiles.Where(t => !t.tile_entity && !t.tile_unit && level.tile_distance(t, engineer.tile) <= engineer.entity_move_range)
+                    .OrderBy(t => level.tile_distance(t, rescue)).First());
+            }
+            else
+            {
+                Tap(level, hero.tile);
+                level.button_unit_skip();
+            }
         }
-        finally { server.Stop(); }
-    }
+
+        Assert.True(Engine.RunUntil(() => app.ui.level_dialog.gameObject.activeSelf, 10f));
+        Assert.True(app.ui.level_dialog.win_text.activeSelf);
+        Assert.True(computer_played);
+        Assert.True(vars.campaign_level(-1) > campaign);
+        Engine.RunFor(1f);  // the win's reports reach the server before it stops
+    });
 
     static void Tap(game_level level, game_tile tile, float side = 0f)
     {

@@ -1,15 +1,13 @@
 // The server stand-in's rules that jobs rest on (store, daily bonus, spins, online battle), asked the way the game asks.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json.Nodes;
 using Server;
 using UnityEngine;
 using Xunit;
+using static TestLevel;
 
 public class ServerTests : IDisposable
 {
@@ -111,34 +109,14 @@ public class ServerTests : IDisposable
         return c;
     }
 
-    static void Write(TcpClient c, JsonObject m)
-    {
-        var bytes = Encoding.ASCII.GetBytes(helper.packdata(m.ToJsonString()) + "^@^");
-        c.GetStream().Write(bytes, 0, bytes.Length);
-    }
-
-    static JsonObject Read(TcpClient c)
-    {
-        var frame = new StringBuilder();
-        while (!frame.ToString().EndsWith("^@^")) frame.Append((char)c.GetStream().ReadByte());
-        return JsonNode.Parse(helper.unpackdata(frame.ToString(0, frame.Length - 3))).AsObject();
-    }
-
+    // through app.call; a queued grant paying for the next buy: LobbyTests' first test
     [Fact]
-    public void GameBuyThroughAppCallIsRefusedWhenShort()
+    public void GameBuyThroughAppCallIsRefusedWhenShort() => Run(_ =>
     {
-        TestLevel.Start(server);
         string reply = null;
-        Action<string, Hashtable> done = (str, extra) => reply = str;
-        app.call(new Dictionary<string, string> { ["action"] = "buy.product", ["product_id"] = "10" }, done);
+        app.call(new Dictionary<string, string> { ["action"] = "buy.product", ["product_id"] = "10" }, (str, extra) => reply = str);
         Assert.True(Engine.RunUntil(() => reply != null, 10));
         Assert.False((bool)JsonNode.Parse(reply)["success"]);
-        vars.queue_push("get_product", "daily_bouns", product_id: "2");
-        reply = null;
-        app.call(new Dictionary<string, string> { ["action"] = "buy.product", ["product_id"] = "10" }, done);
-        Assert.True(Engine.RunUntil(() => reply != null, 10));
-        Assert.True((bool)JsonNode.Parse(reply)["success"]);
-        Assert.Equal(10, vars.gold());
-        Assert.Equal(500, vars.cash());
-    }
+        Assert.Equal(0, vars.cash());
+    }, server);
 }

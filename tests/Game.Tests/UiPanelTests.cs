@@ -1,33 +1,19 @@
 using System;
-using System.IO;
 using UnityEngine;
 using Xunit;
 
 // The small panels of game_ui: miniloader nesting, minierror's close action, the matching screen's
 // timers, and the friends popup handing a friend to the level dialog.
-public class UiPanelTests
+public class UiPanelTests : IDisposable
 {
-	static T Panel<T>(string name) where T : MonoBehaviour
-	{
-		var go = new GameObject(name);
-		var panel = go.AddComponent<T>();
-		Engine.Fill(go);
-		return panel;
-	}
+	public UiPanelTests() => TestLevel.Blank();
 
-	static void Start()
-	{
-		Engine.PersistentDataPath = Path.Combine(Path.GetTempPath(), "ui-panels-" + Guid.NewGuid().ToString("N"));
-		Directory.CreateDirectory(Engine.PersistentDataPath);
-		Engine.Reset();
-		Engine.FixedDeltaTime = 0.05f;
-	}
+	public void Dispose() => TestLevel.End();
 
 	[Fact]
 	public void Miniloader_nests_shows_and_force_hide_closes_all()
 	{
-		Start();
-		var ml = Panel<game_ui_miniloader>("miniloader");
+		var ml = TestLevel.Panel<game_ui_miniloader>("miniloader");
 		ml.Hide(); // nothing shown: stays as it is
 		Engine.RunFor(1);
 		Assert.True(ml.gameObject.activeSelf);
@@ -62,8 +48,7 @@ public class UiPanelTests
 	[Fact]
 	public void Minierror_close_hides_then_runs_on_close_once()
 	{
-		Start();
-		var me = Panel<game_ui_minierror>("minierror");
+		var me = TestLevel.Panel<game_ui_minierror>("minierror");
 		int closed = 0;
 		me.Show("CONNECTION ERROR", () => { closed++; Assert.Equal(0f, me.rend.alpha); });
 		Assert.Equal("CONNECTION ERROR", me.text.text);
@@ -82,8 +67,7 @@ public class UiPanelTests
 	[Fact]
 	public void Matching_counts_down_and_shows_the_other_button_later()
 	{
-		Start();
-		var m = Panel<game_ui_matching>("matching");
+		var m = TestLevel.Panel<game_ui_matching>("matching");
 		m.Show();
 		m.set_waitting_time(Time.realtimeSinceStartup + 65);
 		Assert.Equal("1:05", m.waitting_time.text);
@@ -108,18 +92,17 @@ public class UiPanelTests
 	[Fact]
 	public void Friends_popup_selecting_a_friend_opens_the_private_match_dialog()
 	{
-		Start();
 		var root = new GameObject("app");
 		app.cache = root.AddComponent<game_cache>();
 		app.facebook = root.AddComponent<game_facebook>();
 		app.bundle = root.AddComponent<game_bundle>();
 		string level = helper.packdata("{\"name\":\"Duel\"}");
 		app.bundle.LocalBundle = new TextAsset(helper.packdata("{\"level-7\":\"" + level + "\"}"));
-		app.ui = Panel<game_ui>("ui");
-		app.ui.loader = Panel<game_ui_loader>("loader");
-		app.ui.minierror = Panel<game_ui_minierror>("minierror");
+		app.ui = TestLevel.Panel<game_ui>("ui");
+		app.ui.loader = TestLevel.Panel<game_ui_loader>("loader");
+		app.ui.minierror = TestLevel.Panel<game_ui_minierror>("minierror");
 		app.ui.minierror.gameObject.SetActive(false);
-		app.ui.level_dialog = Panel<game_level_dialog>("level_dialog");
+		app.ui.level_dialog = TestLevel.Panel<game_level_dialog>("level_dialog");
 
 		var go = new GameObject("friends");
 		var popup = go.AddComponent<game_ui_friends_popup>();
