@@ -76,6 +76,7 @@ public static class Scenes
             ("Militia", "Head1_green_Body1_green_Legs1_green_none_green_none_green_none_green_knife1"), ("ZombieMale", "Head1_Body1_Legs1_none") }
             .Select(a => new green_room.green_room_actor { entity = Unit(root.transform, a.Item1, Units[a.Item1]), props = a.Item2 }).ToArray();
         Engine.Fill(root);
+        g.VideoCamera.gameObject.SetActive(false);  // the picture camera starts live
         root.SetActive(true);
     }
 
@@ -425,7 +426,7 @@ public static class Scenes
     /// <summary>
     /// A unit prefab: game_entity with its hud (speech bubble, health bar), the unit_custom class with one
     /// child renderer, object or material per prop value, weapon objects with game_weapon (a vehicle fires
-    /// its cannon), an Animator, an AudioSource and FadeObjectInOut.
+    /// its cannon, the civilian has none), an Animator, an AudioSource and FadeObjectInOut.
     /// </summary>
     static game_entity Unit(Transform parent, string name, Type type)
     {
@@ -454,7 +455,7 @@ public static class Scenes
             }
             field.SetValue(custom, arr);
         }
-        if (!keys.Contains("obj_weapon")) custom.weapon = Weapon(model, "cannon");
+        if (!keys.Contains("obj_weapon") && type != typeof(unit_custom_civilian)) custom.weapon = Weapon(model, "cannon");  // the vehicles
         var die = type.GetField("effect_die");
         if (die != null)
         {

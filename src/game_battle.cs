@@ -207,10 +207,11 @@ public class game_battle : MonoBehaviour
 
     private IEnumerator button_other_clicked_routine()
     {
-        // The other-opponent button waits a random 5–25 s, then starts a computer game unless the
-        // battle has already stopped or the friend has joined.
+        // The other-opponent button waits a random 5–25 s, then leaves the room and starts a computer
+        // game unless the battle has already stopped or the friend has joined.
         yield return new WaitForSeconds(UnityEngine.Random.Range(5f, 25f));
 		if (stopped || room_ready) { yield break; }
+        disconnect_from_server();
         start_with_ai();
 	}
 

@@ -3269,10 +3269,15 @@ public class game_level : MonoBehaviour {
         return;
     }
 
+    // A real opponent is kept as a friend (vars.add_friend stores it once name and image are both known).
+    string opponent_username = "", opponent_userimage = "";
+
     public void log_player_userimage(game_log log) {
         if (log.team != 1 && log.team != -1) return;
         if (GetLocalPlayer().team != log.team) {
             app.ui.set_right_user_image(log.text);
+            opponent_userimage = log.text;
+            vars.add_friend(opponent_username, log.by, opponent_userimage);
         }
     }
 
@@ -3280,6 +3285,8 @@ public class game_level : MonoBehaviour {
         if (log.team != 1 && log.team != -1) return;
         if (GetLocalPlayer().team != log.team) {
             app.ui.set_right_user_name(log.text);
+            opponent_username = log.text;
+            vars.add_friend(opponent_username, log.by, opponent_userimage);
         }
     }
 

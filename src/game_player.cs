@@ -261,14 +261,14 @@ public class game_player
 //' </summary>
 //'
 //' <return>
-//' True if there's at least 1 enemy alive.
+//' True if there's at least 1 enemy alive or rescued (an escaped unit is still in play).
 //' </return>
 
 	public bool haveAliveEnemies()
 	{
 		foreach(game_player enemy in this.enemies) {
 			if (!enemy.active) {continue;}
-			if (enemy.total_alive_entites() > 0) {return true;}
+			if (enemy.total_alive_or_rescued_entites() > 0) {return true;}
 		}
 		return false;
 	}//end haveAliveEnemies

@@ -38,10 +38,10 @@ public class game_ui_counter : MonoBehaviour {
 	
 	IEnumerator set_new_value(int from, int to, float duration, float delay) {
 		yield return new WaitForSeconds(delay);
-		float start = Time.timeSinceLevelLoad;
+		float start = Time.time;
 		float end = start + duration;
-		while (end > Time.timeSinceLevelLoad) {
-			float alpha = Mathf.Clamp((Time.timeSinceLevelLoad-start)/(end-start), 0, 1);
+		while (end > Time.time) {
+			float alpha = Mathf.Clamp((Time.time-start)/(end-start), 0, 1);
 			// Going from 100 to 250 over 0.5 s shows 175 at 0.25 s. With a duration of 0 the loop
 			// is skipped.
 			value_text.text = ((int)Mathf.Lerp(from, to, alpha)).ToString();

@@ -18,14 +18,14 @@ public class BattleTests
 	}
 
 	// one log row of the other side, as game_log_manager sends it
-	static void Send(TcpClient c, string action, int source = 0, int target = 0, string text = "") => Write(c, new JsonObject
+	internal static void Send(TcpClient c, string action, int source = 0, int target = 0, string text = "") => Write(c, new JsonObject
 	{
 		["type"] = "message",
 		["data"] = new JsonObject { ["action"] = action, ["created"] = "", ["by"] = "other", ["team"] = 1, ["source"] = source, ["target"] = target, ["force"] = 0.5, ["text"] = text }.ToJsonString()
 	});
 
 	// the start dialog's play button; the new level is on the matching screen
-	static game_level Play(Action show)
+	internal static game_level Play(Action show)
 	{
 		var last = app.instance.current_level;
 		show();
@@ -35,7 +35,7 @@ public class BattleTests
 	}
 
 	// the other side opens the room as team 1, so the game joins as team -1
-	static TcpClient Open(GameServer server, string room)
+	internal static TcpClient Open(GameServer server, string room)
 	{
 		var c = new TcpClient(server.TcpHost, server.TcpPort) { ReceiveTimeout = 5000 };
 		Write(c, new JsonObject { ["type"] = "user.set", ["name"] = "name", ["value"] = "other" });
@@ -45,7 +45,7 @@ public class BattleTests
 	}
 
 	// the game's side tells who it is and is ready; then the other side does
-	static void Ready(TcpClient other, game_level level)
+	internal static void Ready(TcpClient other, game_level level)
 	{
 		Assert.Equal("room.ready", (string)Read(other)["type"]);
 		JsonObject row;

@@ -11,7 +11,7 @@ using Xunit;
 
 // Faults of issue 12, each through the job that rests on it: stored user data on a reload or reset (1, 2; the
 // reset with job 3's blocked account), the inbox message (3, 5), a lost battle link (8), next unit (10), the
-// computer's turns (11, 13).
+// computer's turns (11, 13); of issue 15: the counters after a reset (1), a rescue (2), the online opponent (3, 4).
 public class FaultTests
 {
     // a handgun soldier of the side, of health 1, whose shot kills
@@ -129,5 +129,53 @@ public class FaultTests
         // both sides computer: the first shot wins, and the admin level says so
         TestLevel.Board(1, 2, new[] { (0, 0, Unit("Player")), (0, 1, Unit("Enemy")) }, "", new Hashtable { { "level_owner_side_a", -1 }, { "level_owner_side_b", -1 } });
         TestLevel.Until(() => app.ui.TurnDescription.text.StartsWith("Game Over"));
+    });
+
+    [Fact]
+    public void TheCounterShowsTheBalanceOfANewSignInAtOnce() => TestLevel.Run(server =>
+    {
+        server.Users.Values.Single().Wallet["cash"] = 500;
+        TestLevel.Ping();
+        TestLevel.Until(() => app.ui.counter_cash.value_text.text == "500");
+        Engine.RunFor(10f);  // the lobby grows old
+        server.Users.Clear();  // app_reset: a new sign-in, with no cash, reloads the lobby
+        TestLevel.Ping();
+        TestLevel.Until(() => server.Users.Count == 1 && vars.cash() == 0);
+        Engine.RunFor(2f);
+        Assert.Equal("0", app.ui.counter_cash.value_text.text);
+    });
+
+    [Fact]
+    public void RescuingTheLastUnitWins() => TestLevel.Run(_ =>
+    {
+        var level = TestLevel.Board(1, 4, new[] { (0, 0, Unit("Player")), (0, 1, ",\"rescue\":1"), (0, 3, Unit("Enemy")) },
+            ",\"rules\":[{\"action\":\"rescue\",\"x\":0,\"y\":0,\"team\":1},{\"action\":\"protect\",\"x\":0,\"y\":0,\"team\":1}]");  // as level 2
+        TestLevel.Tap(level, 0, 1);
+        TestLevel.Until(() => app.ui.TurnDescription.text.StartsWith("Game Over"));
+        Assert.Equal("Game Over / Mission completed / You won", app.ui.TurnDescription.text);
+    });
+
+    // a random opponent is kept as a friend; its row starts a private match, and "other opponent" leaves that room
+    [Fact]
+    public void AnOpponentIsKeptAsAFriendAndOtherOpponentLeavesTheRoom() => TestLevel.Run(server =>
+    {
+        server.MatchWait[0] = 60;
+        var other = BattleTests.Open(server, "battle_4_" + vars.bundleversion());
+        var level = BattleTests.Play(() => app.ui.level_dialog.show_start_random_match("4"));
+        BattleTests.Ready(other, level);
+        BattleTests.Send(other, "player.userimage", text: server.Address + server.ServicePath + "images/other.png");
+        TestLevel.Until(() => vars.get_friends().Count == 1);
+        Assert.Equal("Other", (string)vars.get_friend("other")["name"]);
+        other.Close();
+
+        app.ui.friends.Show("4");
+        var row = app.ui.friends.items_container.GetComponentsInChildren<game_ui_friends_item>().Single();
+        level = BattleTests.Play(row.button_clicked);
+        TestLevel.Until(() => app.ui.matching.user_name.text == "Other");  // the name the friend was kept under
+        TestLevel.Until(() => app.ui.matching.button_other.activeSelf);
+        app.ui.matching.button_other_clicked();
+        TestLevel.Until(() => level.game_started);
+        Engine.RunFor(1f);
+        BattleTests.Open(server, "friend_" + server.Users.Values.Single().UserToken + "_1").Close();  // a room of its own
     });
 }
