@@ -455,7 +455,7 @@ public static class Scenes
             }
             field.SetValue(custom, arr);
         }
-        if (!keys.Contains("obj_weapon") && type != typeof(unit_custom_civilian)) custom.weapon = Weapon(model, "cannon");  // the vehicles
+        if (type.GetField("turret") != null) custom.weapon = Weapon(model, "cannon");  // a vehicle (it has a turret)
         var die = type.GetField("effect_die");
         if (die != null)
         {
