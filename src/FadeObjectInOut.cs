@@ -10,8 +10,8 @@ public class FadeObjectInOut : MonoBehaviour
     public Shader MobileDiffuseFade;
 
     /// <summary>
-    /// Any material without _Color gets the fade shader, and its old shader is recorded in
-    /// restore_shaders. The renderer is added once per material, so a renderer with two materials
+    /// Any material without _Color gets the fade shader, and the material's old shader is recorded
+    /// in restore_shaders. The renderer is added once per material, so a renderer with two materials
     /// appears twice.
     /// </summary>
     private Renderer[] GetRenderers(Transform root){
@@ -22,7 +22,7 @@ public class FadeObjectInOut : MonoBehaviour
             for(int m = 0; m < rendererObjects[r].materials.Length; m++){
                 var mat = rendererObjects[r].materials[m];
                 if(!mat.HasProperty("_Color")){
-                    restore_shaders.Add(new KeyValuePair<Renderer, Shader>(rendererObjects[r], mat.shader));
+                    restore_shaders.Add(new KeyValuePair<Material, Shader>(mat, mat.shader));
                     mat.shader = MobileDiffuseFade;
                 }
                 temp_list.Add(rendererObjects[r]);
@@ -47,7 +47,13 @@ public class FadeObjectInOut : MonoBehaviour
         return max;
     }
 
-    private List<KeyValuePair<Renderer, Shader>> restore_shaders = new List<KeyValuePair<Renderer, Shader>>();
+    private List<KeyValuePair<Material, Shader>> restore_shaders = new List<KeyValuePair<Material, Shader>>();
+
+    // A fade that a new one stops keeps what it recorded (colors, shaders, lights, shadow), so the
+    // new one fades from and back to the same originals.
+    private bool fading;
+    private Dictionary<Light, float> lights = new Dictionary<Light, float>();
+    private Color shadowColorOrg = new Color();
 
     /// <summary>
     /// The sign of fadingOutTime picks the direction: negative fades out. For example, -2 gives a
@@ -55,10 +61,13 @@ public class FadeObjectInOut : MonoBehaviour
     /// </summary>
     IEnumerator FadeSequence(float fadingOutTime, float inactive_delay, Transform root)
     {
-        colors = null;
-
-        // Reset so that only the shaders swapped during this run are restored at the end.
-        restore_shaders = new List<KeyValuePair<Renderer, Shader>>();
+        // Reset so that only the shaders swapped during this run (or the fade it stopped) are
+        // restored at the end.
+        if (!fading)
+        {
+            colors = null;
+            restore_shaders = new List<KeyValuePair<Material, Shader>>();
+        }
 
         bool fadingOut = fadingOutTime < 0;
         float fadingOutSpeed = 1f/fadingOutTime;
@@ -70,26 +79,29 @@ public class FadeObjectInOut : MonoBehaviour
         var rendererObjects = GetRenderers(root);
         
         Light[] temp_lights = root.GetComponentsInChildren<Light>();
-        Dictionary<Light, float> lights = new Dictionary<Light, float>();
-        foreach(var l in temp_lights)
+        if (!fading)
         {
-            lights.Add(l, l.intensity);
+            lights = new Dictionary<Light, float>();
+            foreach(var l in temp_lights)
+            {
+                lights.Add(l, l.intensity);
+            }
         }
 
         // The shadow is read from this component's own GameObject, not from root.
         SwiftShadow shadow = GetComponent<SwiftShadow>();
-        Color shadowColorOrg = new Color();
-        if (shadow)
+        if (shadow && !fading)
         {
             shadowColorOrg = shadow.Color;
         }
+        fading = true;
 
         if (shadow)
         {
             shadow.enabled = fadingOut ? false : true;
         }
 
-        // colors was cleared above, so this always runs. With several materials, the last
+        // This runs unless a stopped fade recorded the colors. With several materials, the last
         // material's color is the one stored for the renderer.
         if (colors == null)
         {
@@ -141,7 +153,7 @@ public class FadeObjectInOut : MonoBehaviour
             }
 
             foreach(var l in lights){
-                // Lights scale from the intensity they had when the fade started.
+                // Lights scale from the intensity they had before the fade (or the one it stopped).
                 l.Key.intensity = l.Value * alphaValue;
             }
 
@@ -153,11 +165,12 @@ public class FadeObjectInOut : MonoBehaviour
         yield return new WaitForSeconds(inactive_delay);
 
         foreach(var r in restore_shaders){
-            r.Key.material.shader = r.Value;
+            r.Key.shader = r.Value;
         }
         foreach(var l in lights){
             l.Key.intensity = l.Value;
         }
+        fading = false;
         if (fadingOut) root.gameObject.SetActive(false);
 
         if (shadow)
@@ -194,7 +207,7 @@ public class FadeObjectInOut : MonoBehaviour
 
         colors = null;
 
-        restore_shaders = new List<KeyValuePair<Renderer, Shader>>();
+        restore_shaders = new List<KeyValuePair<Material, Shader>>();
 
         var renderers = GetRenderers(root);
         foreach(var r in renderers){
@@ -203,7 +216,7 @@ public class FadeObjectInOut : MonoBehaviour
 
         // GetRenderers swaps shaders as a side effect, and this puts them back right away.
         foreach(var r in restore_shaders){
-            r.Key.material.shader = r.Value;
+            r.Key.shader = r.Value;
         }
     }
 

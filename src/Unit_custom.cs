@@ -130,8 +130,8 @@ public class unit_custom : MonoBehaviour
         foreach (string key in get_keys())
         {
             string val = get_prop(key);
-            // Keys with an empty value are left out of the string.
-            if (!string.IsNullOrEmpty(val)) keys.Add(val);
+            // A key with an empty value keeps its place, so set_props_string maps each value back.
+            keys.Add(val);
         }
 
         return string.Join("_", keys.ToArray());

@@ -708,13 +708,14 @@ public class vars : MonoBehaviour
         if (exist) return new_friend;
 
         int max_allow = 10;
-        int remove_skip = friends.Count - max_allow;
+        // the oldest go, so that with the new friend there are max_allow at most
+        int remove_skip = friends.Count - max_allow + 1;
 
         List<Hashtable> newlist = new List<Hashtable>();
         foreach (Hashtable one in friends)
         {
             remove_skip--;
-            if (remove_skip <= max_allow) newlist.Add(one);
+            if (remove_skip < 0) newlist.Add(one);
         }
         newlist.Add(new_friend);
 

@@ -553,7 +553,7 @@ public class app : MonoBehaviour
         }
         else
         {
-            UnityWebRequest www = UnityWebRequest.Post(vars.baseurl(), form);
+            using UnityWebRequest www = UnityWebRequest.Post(vars.baseurl(), form);
             www.SendWebRequest();
             while (!www.isDone)
             {
@@ -624,9 +624,18 @@ public class app : MonoBehaviour
     IEnumerator CallServerCallback(string str, string queue, System.Action<string, Hashtable> callback, Hashtable extra)
     {
         // Applies the server fields present in the response. Absent keys leave the stored values
-        // unchanged. The callback receives the raw text only after everything is applied,
-        // including any bundle download.
+        // unchanged. The callback receives the raw text (or the connection error below) only after
+        // everything is applied, including any bundle download.
         JSONObject json = JSONObject.Parse(str);
+        // A reply that is not JSON (such as an empty or cut-off body) is taken as a connection error.
+        if (json == null)
+        {
+            if (!string.IsNullOrEmpty(queue)) vars.queue_restore(queue);
+            json = new JSONObject();
+            json.Add("error", true);
+            json.Add("ConnectionError", true);
+            str = json.ToString();
+        }
 
         // check for apptoken change
         bool apptoken_changed = false;

@@ -308,12 +308,14 @@ public class game_battle : MonoBehaviour
 								if (i == unfinished) {
 									str = arr[i];
 								} else {
-									tcp_messages.Add(arr[i]);
+									lock (tcp_messages) { tcp_messages.Add(arr[i]); }
 								}
 							}
 						}
                     }
                 }
+                // The remote side closed the link, and disposing the stream closed the socket.
+                break;
             }
             tcp_socket.Close();
         }
@@ -430,8 +432,9 @@ public class game_battle : MonoBehaviour
 		}
 		
 		
-		// Only the messages counted now are handled and removed, so anything the listener thread
-		// appends during the loop stays queued for the next frame.
+		// The listener thread appends under the same lock, so it waits while the messages counted
+		// now are handled and removed.
+		lock (tcp_messages) {
 		var msg_count = tcp_messages.Count;
         if (msg_count > 0)
         {
@@ -443,6 +446,7 @@ public class game_battle : MonoBehaviour
             }
             tcp_messages.RemoveRange(0, msg_count);
         }
+		}
 
         // tcp_last is updated on both send and receive, so a ping goes out only after 10 s with no
         // traffic either way.
@@ -691,6 +695,11 @@ public class game_battle : MonoBehaviour
         catch (SocketException socketException)
         {
             Debug.Log("Socket exception: " + socketException);
+        }
+        catch (System.IO.IOException closed)
+        {
+            // The link broke before Connected turned false; tcp_update sees it on a later frame.
+            Debug.Log("Socket closed: " + closed.Message);
         }
     }
 	

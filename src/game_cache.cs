@@ -135,7 +135,7 @@ public class game_cache : MonoBehaviour
 			yield break;
 		}
 		
-		var www = UnityWebRequest.Get(url);
+		using var www = UnityWebRequest.Get(url);
 		yield return www.SendWebRequest();
 		
 		

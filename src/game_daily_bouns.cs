@@ -174,7 +174,7 @@ public class game_daily_bouns : MonoBehaviour
             yield return 0;
         }
 
-        StartCoroutine(scroll_to(day));
+        StartCoroutine(scroll_to(day + 1));
         app.screenshot.use_cache = false;
         app.ui.miniloader.HideFast();
         rend.alpha = 1;

@@ -110,7 +110,7 @@ public class game_facebook : MonoBehaviour {
 
     friends_callback = callback;
     // Set before the request returns, so a second call while loading gets the dictionary as it is
-    // then, without waiting.
+    // then, without waiting. A request that fails clears it again.
     friends_loaded = true;
 
     app.ui.miniloader.Show ("Loading friends...");
@@ -121,7 +121,8 @@ public class game_facebook : MonoBehaviour {
 
     JSONObject jsonData = JSONObject.Parse (result.RawResult);
 
-    if (!jsonData.ContainsKey ("data")) {
+    if (jsonData == null || !jsonData.ContainsKey ("data")) {
+      friends_loaded = false;
       if (friends_callback != null) { friends_callback (friends); }
       friends_callback = null;
       return;
@@ -265,9 +266,11 @@ public class game_facebook : MonoBehaviour {
       return;
     }
 
-    // Clears the id and logs out any existing session, so each login starts a fresh permission
-    // request and IsLoggedIn stays false until /me answers.
+    // Clears the id and the friends and logs out any existing session, so each login starts a fresh
+    // permission request and IsLoggedIn stays false until /me answers.
     facebook_id = "";
+    friends_loaded = false;
+    friends = new Dictionary<string, string> ();
     if (FB.IsLoggedIn) {
       app.admin_log ("facebook.login.logout");
       FB.LogOut ();
@@ -389,6 +392,8 @@ public class game_facebook : MonoBehaviour {
       app.admin_log ("facebook.AuthCallback=fail");
       app.ui.miniloader.HideFast ();
       app.ui.minierror.Show ("Ooops! Something went wrong!");
+      if (login_callback != null) { login_callback (false); }
+      login_callback = null;
     }
   }
 

@@ -24,8 +24,9 @@ public class game_level_banner: MonoBehaviour
         //destroy any banners we have
         foreach (game_level_banner_item banner in banners) {
             // DestroyImmediate removes the old clones now, not at the end of the frame, so they
-            // never sit beside the new ones under this transform.
-            DestroyImmediate(banner.gameObject);
+            // never sit beside the new ones under this transform. One whose countdown ran out is
+            // gone already.
+            if (banner != null) DestroyImmediate(banner.gameObject);
         }
         banners = new List<game_level_banner_item>();
 
@@ -138,19 +139,30 @@ public class game_level_banner: MonoBehaviour
             //wait for some time
             yield return new WaitForSeconds(banner_duration);
 
+            // A banner whose countdown ran out has destroyed itself: it leaves the rotation, which
+            // goes on with the one after it.
+            bool shown_gone = banners[current] == null;
+            current -= banners.GetRange(0, current + 1).RemoveAll(b => b == null);
+            banners.RemoveAll(b => b == null);
+            if (banners.Count < 1) {
+                gameObject.SetActive(false);
+                current_level_id="";
+                yield break;
+            }
+
             //scale down current banner
             from=Vector3.one;
             to=Vector3.zero;
             // realtimeSinceStartup keeps the scale animation independent of Time.timeScale.
             start=Time.realtimeSinceStartup;
             end=start+duration;
-            while (Time.realtimeSinceStartup<end) {
+            while (!shown_gone && Time.realtimeSinceStartup<end) {
                 float v=Mathf.Clamp((Time.realtimeSinceStartup-start)/(end-start),0,1);
                 banners[current].transform.localScale=Vector3.Slerp(from,to,v);
                 yield return 0;
             }
             // The loop ends on time, not on v reaching 1, so the final scale is set exactly here.
-            banners[current].transform.localScale=Vector3.zero;
+            if (!shown_gone) banners[current].transform.localScale=Vector3.zero;
 
             //show next banner
             current++;

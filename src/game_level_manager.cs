@@ -55,7 +55,7 @@ public class game_level_manager : MonoBehaviour {
 		List<Hashtable> category_rows = app.bundle.get_container_categories(container_code);
 
 		foreach (Hashtable row in category_rows) {
-			string code = row["code"].ToString();
+			string code = row.ContainsKey("code") ? row["code"].ToString() : "";
 
 			// Rows with no code are skipped because the code is what links a category to its
 			// items.

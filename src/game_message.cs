@@ -146,7 +146,9 @@ public class game_message : MonoBehaviour
         }
         MessageIcon.transform.localScale = to;
 
-        // Checked after the pulse because the player may have opened the panel during it.
+        yield return new WaitForSeconds(1f);
+
+        // Checked after the pulse and the wait because the player may have opened the panel then.
         if (opened)
         {
             yield break;
@@ -164,7 +166,6 @@ public class game_message : MonoBehaviour
             yield break;
         }
 
-        yield return new WaitForSeconds(1f);
         opened = true;
         Show();
     }
@@ -288,7 +289,8 @@ public class game_message : MonoBehaviour
         string body = helper.json_string(message, "body");
         // Turns stored escape sequences such as \n into real characters before app.replace_params
         // runs on the text.
-        body = Regex.Unescape(body);
+        // A backslash that starts no escape leaves the body as it is.
+        try { body = Regex.Unescape(body); } catch (System.ArgumentException) { }
         body = app.replace_params(body, false);
         message_body.text = body;
         if (!string.IsNullOrEmpty(body))

@@ -101,11 +101,11 @@ public class game_pickup : MonoBehaviour
         }
 
 
-        // Only this transform's height is overwritten each frame. The bounce moves the model
+        // Only this transform's local height is overwritten each frame. The bounce moves the model
         // instead, so both effects apply together.
-        var pos = this.transform.position;
+        var pos = this.transform.localPosition;
         pos.y = org_pos.y + elevate_y;
-        this.transform.position = pos;
+        this.transform.localPosition = pos;
     }
 
     public void Elevate(float pre)
@@ -167,8 +167,8 @@ public class game_pickup : MonoBehaviour
             sh.enabled = false;
         }
 
-        var from = model.transform.position;
-        var to = model.transform.position + Vector3.up * 20;
+        var from = this.transform.position;
+        var to = this.transform.position + Vector3.up * 20;
         while (end > Time.timeSinceLevelLoad)
         {
             float pre = Mathf.Clamp((Time.timeSinceLevelLoad - start) / (end - start), 0f, 1f);

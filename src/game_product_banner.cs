@@ -29,8 +29,8 @@ public class game_product_banner : MonoBehaviour
 		foreach (game_product_banner_item b in banners)
 		{
 			// Destroyed immediately so the old banners are gone before the new clones are parented
-			// to the same transform.
-			DestroyImmediate (b.gameObject);
+			// to the same transform. One whose countdown ran out is gone already.
+			if (b != null) DestroyImmediate (b.gameObject);
 		}
 		banners = new List<game_product_banner_item>();
 
@@ -114,6 +114,17 @@ public class game_product_banner : MonoBehaviour
 			// next one grows in over 0.25 s.
 			yield return new WaitForSeconds (banner_duration);
 
+			// A banner whose countdown ran out has destroyed itself: it leaves the rotation, which
+			// goes on with the one after it.
+			bool shown_gone = banners [current] == null;
+			current -= banners.GetRange (0, current + 1).RemoveAll (b => b == null);
+			banners.RemoveAll (b => b == null);
+			if (banners.Count < 1)
+			{
+				gameObject.SetActive (false);
+				yield break;
+			}
+
 			from	= Vector3.one;
 			to		= Vector3.zero;
 
@@ -121,14 +132,14 @@ public class game_product_banner : MonoBehaviour
 			start	= Time.realtimeSinceStartup;
 			end		= start + duration;
 
-			while (Time.realtimeSinceStartup < end) {
+			while (!shown_gone && Time.realtimeSinceStartup < end) {
 				float f 	= Mathf.Clamp( (Time.realtimeSinceStartup - start) / (end - start), 0.0f, 1.0f);
 				banners [current].transform.localScale = Vector3.Slerp (from, to, f);
 				yield return 0;
 			}
 
 			// Snaps to the exact end scale, because the loop can exit before f reaches 1.
-			banners [current].transform.localScale	= Vector3.zero;
+			if (!shown_gone) banners [current].transform.localScale	= Vector3.zero;
 
 			current++;
 			if (current >= banners.Count)

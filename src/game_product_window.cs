@@ -29,11 +29,6 @@ public class game_product_window : MonoBehaviour
 
 	public void Show(string product_code)
 	{
-		// Cancels a pending hide so it cannot deactivate the popup that is being shown.
-		if (ShowHide != null) {
-			StopCoroutine (ShowHide);
-		}
-
 		if (string.IsNullOrEmpty (product_code))
 		{
 			return;
@@ -42,10 +37,15 @@ public class game_product_window : MonoBehaviour
 		game_product product = new game_product ();
 		product.load_by_code (product_code);
 
-		// An empty code or an inactive product leaves the popup as it was.
+		// An empty code or an inactive product leaves the popup as it was, a pending hide included.
 		if (!product.is_active (true))
 		{
 			return;
+		}
+
+		// Cancels a pending hide so it cannot deactivate the popup that is being shown.
+		if (ShowHide != null) {
+			StopCoroutine (ShowHide);
 		}
 
 		rend.alpha = 1.0f;

@@ -641,9 +641,7 @@ public class game_screenshoot : MonoBehaviour
 
     public Texture2D model_prop_texture(string prop_name, int wh = 256)
     {
-        // Props and walls use the same key prefix as faces, so a prop, wall or face with the same
-        // name and size shares one cache entry.
-        string key = "entity_face_texture_" + prop_name + "_" + wh.ToString();
+        string key = "entity_prop_texture_" + prop_name + "_" + wh.ToString();
         if (use_cache == true)
         {
             game_cache_file cache_file = app.cache.get(key);
@@ -682,7 +680,7 @@ public class game_screenshoot : MonoBehaviour
 
     public Texture2D model_wall_texture(string wall_name, int wh = 256)
     {
-        string key = "entity_face_texture_" + wall_name + "_" + wh.ToString();
+        string key = "entity_wall_texture_" + wall_name + "_" + wh.ToString();
         if (use_cache == true)
         {
             game_cache_file cache_file = app.cache.get(key);

@@ -381,7 +381,8 @@ public class game_spin_the_wheel : MonoBehaviour
         }
 
        
-        if (a < 1) yield break;
+        // A prize that is not on the wheel is granted where the wheel stopped.
+        if (order < 1) { spin_completed(); yield break; }
 
 
 

@@ -23,15 +23,23 @@ public class game_store : MonoBehaviour
 	private string category_code = "";
 	private List<game_product_category> categories = new List<game_product_category>();
 	private List<game_product_item> items = new List<game_product_item>();
+	private Coroutine category_loading;
 
 	// set category and create items
 	// you can also scroll to specific id
     public void set_category(string category_code, int scroll_to_product_id = 0)
     {
+        // A store with no active products shows empty.
         if (string.IsNullOrEmpty(category_code))
+        {
+            app.ui.miniloader.HideFast();
+            rend.alpha = 1f;
             return;
-        // This coroutine is not kept in ShowHide, so a later Show or Hide does not stop it.
-        StartCoroutine(set_category_coroutine(category_code, scroll_to_product_id));
+        }
+        // A category still loading is stopped, so its cards never mix with this one's. Hide stops
+        // it too.
+        if (category_loading != null) StopCoroutine(category_loading);
+        category_loading = StartCoroutine(set_category_coroutine(category_code, scroll_to_product_id));
     }
     private IEnumerator set_category_coroutine(string category_code, int scroll_to_product_id = 0)
     {
@@ -89,6 +97,7 @@ public class game_store : MonoBehaviour
         app.ui.miniloader.HideFast();
         // The store becomes visible only here, after Show set alpha to 0.
         rend.alpha = 1f;
+        category_loading = null;
 
         if (scroll_to_index > 0)
             StartCoroutine( scroll_to(scroll_to_index) );
@@ -228,6 +237,15 @@ public class game_store : MonoBehaviour
         // Already hidden: nothing to do, and a coroutine could not start here.
         if (!gameObject.activeSelf) return;
 		if (ShowHide != null) StopCoroutine(ShowHide);
+		// The cards still loading stop with their loader and screenshot cache; the next Show builds
+		// them again.
+		if (category_loading != null)
+		{
+			StopCoroutine(category_loading);
+			category_loading = null;
+			app.screenshot.use_cache = false;
+			app.ui.miniloader.HideFast();
+		}
 		ShowHide = StartCoroutine(HideDelay());
 	}
 	private IEnumerator HideDelay()

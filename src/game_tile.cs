@@ -285,7 +285,10 @@ public class game_tile : MonoBehaviour
     // blink visible square (unit life lost or kill)
     public void blink()
 	{
+		// unblink clears the square's reference, which the new blink still needs.
+		var square = visible_square;
 		unblink();
+		visible_square = square;
 		StartCoroutine(blinkLoop());
     }
 	private void unblink()

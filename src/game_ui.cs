@@ -408,8 +408,13 @@ app.ui.loader.trace("SetUI 3.3");
 	}
 
 	public void PopupEntityProfileShow(game_entity entity) {
+		// A hide still pending would close the popup shown now.
+		if (profile_hide != null) StopCoroutine(profile_hide);
 		StartCoroutine(PopupEntityProfileShowCoroutine(entity));
 	}
+
+	Sprite profile_sprite;
+	Coroutine profile_hide;
 	
 
 	/// <summary>
@@ -426,9 +431,11 @@ app.ui.loader.trace("SetUI 3.3");
 		// Waits one frame so the loading text can draw before the texture render below blocks.
 		yield return 0;
 
-		// A new 512 px texture and a centred sprite are made on every show.
+		// A new 512 px texture and a centred sprite are made on every show; the last show's go.
 		Texture2D tex = app.screenshot.entity_editor_texture(entity, 512);
 		Sprite sprite = Sprite.Create(tex, new Rect(0,0,tex.width,tex.height), new Vector2(0.5f, 0.5f));
+		if (profile_sprite) { Destroy(profile_sprite.texture); Destroy(profile_sprite); }
+		profile_sprite = sprite;
 
 		// These paths must match the prefab hierarchy. If a node is renamed, Find returns null and
 		// the GetComponent call throws.
@@ -490,7 +497,7 @@ app.ui.loader.trace("SetUI 3.3");
 	}
 
 	public void PopupEntityProfileHide() {
-		StartCoroutine(PopupEntityProfileHideDelay());
+		profile_hide = StartCoroutine(PopupEntityProfileHideDelay());
 	}
 
 	IEnumerator PopupEntityProfileHideDelay() {

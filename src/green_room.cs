@@ -133,6 +133,7 @@ public class green_room : MonoBehaviour
         // earlier file.
         var path = @"C:\Users\user\Downloads\ScreenShot_" + Random.Range(1000, 9999) + ".png";
         var bytes = tex.EncodeToPNG();
+        Destroy(tex);
 
         System.IO.File.WriteAllBytes(path, bytes);
     }

@@ -32,7 +32,7 @@ public class testwww : MonoBehaviour
             String url = "https://games.example/sons-of-warfare/service/battle/000.log";
 
             calls++;
-            var www = UnityWebRequest.Get(url);
+            using var www = UnityWebRequest.Get(url);
 
             if (!String.IsNullOrEmpty(LastModified))
             {

@@ -63,9 +63,14 @@ public class unit_custom_MissileLauncher : unit_custom
         return turret;
     }
 
+    // A jolt that starts during another takes the first one's start angles.
+    int turret_flips;
+    Vector3 turret_org;
+
     IEnumerator turret_flip_animation(float duration)
     {
-        var org = turret.localEulerAngles;
+        if (turret_flips++ == 0) turret_org = turret.localEulerAngles;
+        var org = turret_org;
         var start = Time.timeSinceLevelLoad;
         var end = start + duration;
 
@@ -86,6 +91,7 @@ public class unit_custom_MissileLauncher : unit_custom
 
         // The last frame may stop short of progress 1, so the start angles are set back exactly.
         turret.localEulerAngles = org;
+        turret_flips--;
     }
 
     public override void action_hit()
