@@ -55,6 +55,33 @@ public class LevelTests
         Engine.RunFor(1f);  // the win's reports reach the server before it stops
     });
 
+    // a fade stopped halfway by one the other way, and a second jolt during the first: the unit ends as it started
+    [Fact]
+    public void UnitsEndAsTheyStartedAfterAStoppedFadeOrOverlappingJolts() => TestLevel.Run(_ =>
+    {
+        string[] vehicles = { "APC4x4", "HeavyTank", "LightTank", "MissileLauncher" };
+        var level = TestLevel.Board(4, 2, vehicles.Select((v, i) => (i, 0, TestLevel.Unit("Player", 5, 5, 2, 1, 1, 1).Replace("Soldier_a_a_a_a_none_Handgun", v)))
+            .Append((0, 1, TestLevel.Unit("Enemy", 5, 5, 2, 1, 1, 1))).ToArray());
+        var soldier = level.level_entities.Single(e => e.team == -1);
+        soldier.action_fadeOut(1f);
+        Engine.RunFor(0.5f);
+        soldier.action_fadeIn(1f);
+        Engine.RunFor(2f);
+        Assert.All(soldier.GetComponentsInChildren<Renderer>(), r => Assert.Equal(1f, r.material.color.a));
+
+        foreach (var unit in level.level_entities.Where(e => e.team == 1))
+        {
+            var turret = (Transform)unit.custom.GetType().GetField("turret").GetValue(unit.custom);
+            unit.custom.GetType().GetField("turret_hit_curve").SetValue(unit.custom, new AnimationCurve(new Keyframe(0, 0, 0, 0), new Keyframe(0.5f, 1, 0, 0), new Keyframe(1, 0, 0, 0)));
+            var angles = turret.localEulerAngles;
+            unit.custom.action_hit();
+            Engine.RunFor(0.25f);
+            unit.custom.action_heal();
+            Engine.RunFor(1f);
+            Assert.Equal(angles, turret.localEulerAngles);
+        }
+    });
+
     static void Tap(game_level level, game_tile tile, float side = 0f)
     {
         var p = level.cam.CameraPlayer.WorldToScreenPoint(tile.transform.position + new Vector3(side, 0f, -side));

@@ -118,6 +118,30 @@ public class LobbyTests
         Assert.Equal(600, u.Wallet["cash"]);
     });
 
+    // another tab chosen while the first still loads, a store with nothing active, a reply that is not JSON
+    [Fact]
+    public void TheStoreShowsOneTabAtATimeAndEndsItsLoaderOnAnEmptyStoreOrABadReply() => Run((server, u) =>
+    {
+        var store = app.ui.store;
+        store.Show("shop");
+        Engine.Frame();  // the tabs are made and CASH's cards come one a frame
+        store.set_category("category-gold");
+        Engine.RunFor(1f);
+        Assert.Equal(new[] { "Gold Pack", "Gold Chest" }, Cards());
+
+        store.Show("nothing");
+        Engine.RunFor(1f);
+        Assert.Equal(1f, store.rend.alpha);
+        Assert.False(app.ui.miniloader.gameObject.activeSelf);
+
+        Press("game_store", "Show", "shop");
+        vars.baseurl(server.Address + server.ServicePath + "images/none.png");  // answers with a picture
+        Press("game_product_item#2", "button_buy");  // Cash for an Ad
+        Assert.True(Engine.RunUntil(() => app.ui.minierror.gameObject.activeSelf, 10f));
+        Assert.Equal("CONNECTION ERROR", app.ui.minierror.text.text);
+        Assert.False(app.ui.miniloader.gameObject.activeSelf);
+    });
+
     [Fact]
     public void TheRewardPopupShowsEachRewardOfTheProduct() => Run((server, u) =>
     {
@@ -127,6 +151,13 @@ public class LobbyTests
         var shown = window.product_container.GetComponentsInChildren<UnityEngine.UI.Text>().Where(t => t.gameObject.activeInHierarchy);
         Assert.Equal(new[] { "50", "5" }, shown.Select(t => t.text));
         Press("game_product_window", "button_thanks");
+        Assert.False(window.gameObject.activeSelf);
+
+        // nothing to show while a hide is pending: the hide still ends
+        window.Show("product-7");
+        window.Hide();
+        window.Show("");
+        Engine.RunFor(1f);
         Assert.False(window.gameObject.activeSelf);
     });
 
@@ -149,6 +180,20 @@ public class LobbyTests
         var rows = app.ui.level_manager.levels_container.GetComponentsInChildren<game_level_item>();
         Assert.Equal(new[] { "Zombie Night", "Night Raid" }, rows.Select(r => r.title.text));
         Assert.Equal(level, rows.Single(r => r.selected.activeSelf).level_id);
+    });
+
+    // a banner whose countdown ran out destroys itself; the rotation goes on with the ones left
+    [Fact]
+    public void AnExpiredBannerLeavesTheRotation() => Run((server, u) =>
+    {
+        Component[] strips = { app.ui.product_banners, app.ui.level_banners };
+        app.ui.product_banners.StartBanners();
+        app.ui.level_banners.StartBanners();
+        foreach (var item in strips.SelectMany(s => s.GetComponentsInChildren<Transform>().Where(t => t.parent == s.transform && t.localScale.x < 0.01f)))
+            UnityEngine.Object.Destroy(item.gameObject);
+        Engine.RunFor(16.5f);  // past the first switch of each (10 s and 15 s)
+        Assert.NotNull(Shown<game_product_banner_item>(app.ui.product_banners));
+        Assert.NotNull(Shown<game_level_banner_item>(app.ui.level_banners));
     });
 
     [Fact]
