@@ -318,6 +318,18 @@ public class LobbyTests
         Press("game_message", "button_action");
         Assert.Equal("1 Star", app.ui.product_window.header.text);
         Assert.Equal("", vars.message());
+
+        // a sign-in that fails answers the login's caller too
+        bool? connected = null;
+        var init = typeof(FB).GetProperty("IsInitialized");
+        init.SetValue(null, false);  // the sign-in dialog cannot open
+        try
+        {
+            app.facebook.login(ok => connected = ok);
+            Engine.RunFor(1f);
+        }
+        finally { init.SetValue(null, true); }
+        Assert.False(connected);
     });
 
     [Fact]
