@@ -294,14 +294,14 @@ public class game_level : MonoBehaviour {
         app.ui.RoundSecondsContainer.alpha = 0f;
         app.ui.LevelSecondsContainer.alpha = 0f;
 
-        int local_player_side = -1;
+        int civilian_side = -1;
 
         // In multiplayer all three sides are created as remote, non-local players here. Local and
         // human roles come later from the battle log.
         if (battle.is_multiplayer) {
             player_side = 0;
             enemy_side = 0;
-            local_player_side = 0;
+            civilian_side = 0;
         } else {
             if (ai_battle) {
                 // Against a simulated online opponent the sides are swapped half the time, so the
@@ -337,9 +337,9 @@ public class game_level : MonoBehaviour {
             AddPlayer("Remote", false, false, -1);
         }
 
-        if (local_player_side == 1) {
+        if (civilian_side == 1) {
             AddPlayer("Player", true, true, 0);
-        } else if (local_player_side == -1) {
+        } else if (civilian_side == -1) {
             AddPlayer("CPU", false, true, 0);
         } else {
             AddPlayer("Remote", false, false, 0);
@@ -739,7 +739,7 @@ public class game_level : MonoBehaviour {
         if (!from_entity.has_weapon) return set_cache(cache_key, false);
         if (from_entity.entity_weapon_type == "none") return set_cache(cache_key, false);
 
-        var x = target_tile.tile_entity;
+        var occupant = target_tile.tile_entity;
         target_tile.tile_entity = to_entity;
         var weapon_idx = get_weapon_idx(
             from_entity.entity_weapon_type.GetValue(),
@@ -749,7 +749,7 @@ public class game_level : MonoBehaviour {
             from_entity.entity_weapon_range_min.GetValue(),
             from_entity.entity_weapon_range_max.GetValue()
         );
-        target_tile.tile_entity = x;
+        target_tile.tile_entity = occupant;
 
         // The hit counts if any tile in the square of the explosion radius around the target is
         // attackable. The square is not narrowed to the diamond here.
@@ -1948,11 +1948,11 @@ public class game_level : MonoBehaviour {
         ui_display(unit_button_bullet, false);
         ui_display(unit_button_missile, false);
         ui_display(unit_button_heal, false);
-        bool lock_action = true;
+        bool can_act = true;
         // Skip and chat are shown only for the current player's units that have not acted yet.
-        if (selected_entity.turn_used_this_round) lock_action = false;
-        if (selected_entity.player != players[current_player]) lock_action = false;
-        if (lock_action) {
+        if (selected_entity.turn_used_this_round) can_act = false;
+        if (selected_entity.player != players[current_player]) can_act = false;
+        if (can_act) {
             ui_display(unit_button_skip, true);
             if (level_enable_chat) {
                 ui_display(unit_button_chat, true);
@@ -2942,7 +2942,7 @@ public class game_level : MonoBehaviour {
 
     public void play_weapon(int weapon_idx, decimal force_pre, int from_x, int from_y, string mode, int explode_radius, int force_min, int force_max, game_entity playentity, game_player player, float startTime) {
         float startDelayTime = startTime;
-        game_cmd startGame;
+        game_cmd cmd;
 
         game_tile from_tile = get_tile(from_x, from_y);
         bool local_view = false;
@@ -2981,59 +2981,59 @@ public class game_level : MonoBehaviour {
             if (mode == "heal") {
                 affect.heal(current_affect);
 
-                startGame = new game_cmd();
-                startGame.cam = cam;
-                startGame.entity = affect;
-                startGame.to_tile = from_tile;
-                startGame.cmd = game_cmd.cmd_type.heal;
-                startGame.start = startTime;
-                startGame.duration = affect.custom.get_scconds_of_heal();
-                queue.Add(startGame);
-                startTime += startGame.duration;
+                cmd = new game_cmd();
+                cmd.cam = cam;
+                cmd.entity = affect;
+                cmd.to_tile = from_tile;
+                cmd.cmd = game_cmd.cmd_type.heal;
+                cmd.start = startTime;
+                cmd.duration = affect.custom.get_scconds_of_heal();
+                queue.Add(cmd);
+                startTime += cmd.duration;
 
-                startGame = new game_cmd();
-                startGame.cam = cam;
-                startGame.entity = affect;
-                startGame.to_tile = from_tile;
-                startGame.cmd = game_cmd.cmd_type.hud;
-                startGame.start = startTime;
-                startGame.duration = 0f;
-                queue.Add(startGame);
-                startTime += startGame.duration;
+                cmd = new game_cmd();
+                cmd.cam = cam;
+                cmd.entity = affect;
+                cmd.to_tile = from_tile;
+                cmd.cmd = game_cmd.cmd_type.hud;
+                cmd.start = startTime;
+                cmd.duration = 0f;
+                queue.Add(cmd);
+                startTime += cmd.duration;
             }
 
             if (mode == "damage") {
                 affect.damage(current_affect);
                 if (affect.alive) {
-                    startGame = new game_cmd();
-                    startGame.cam = cam;
-                    startGame.entity = affect;
-                    startGame.to_tile = from_tile;
-                    startGame.cmd = game_cmd.cmd_type.hit;
-                    startGame.start = startTime;
-                    startGame.duration = affect.custom.get_scconds_of_hit();
-                    queue.Add(startGame);
-                    startTime += startGame.duration;
+                    cmd = new game_cmd();
+                    cmd.cam = cam;
+                    cmd.entity = affect;
+                    cmd.to_tile = from_tile;
+                    cmd.cmd = game_cmd.cmd_type.hit;
+                    cmd.start = startTime;
+                    cmd.duration = affect.custom.get_scconds_of_hit();
+                    queue.Add(cmd);
+                    startTime += cmd.duration;
 
-                    startGame = new game_cmd();
-                    startGame.cam = cam;
-                    startGame.entity = affect;
-                    startGame.to_tile = from_tile;
-                    startGame.cmd = game_cmd.cmd_type.hud;
-                    startGame.start = startTime;
-                    startGame.duration = 0f;
-                    queue.Add(startGame);
-                    startTime += startGame.duration;
+                    cmd = new game_cmd();
+                    cmd.cam = cam;
+                    cmd.entity = affect;
+                    cmd.to_tile = from_tile;
+                    cmd.cmd = game_cmd.cmd_type.hud;
+                    cmd.start = startTime;
+                    cmd.duration = 0f;
+                    queue.Add(cmd);
+                    startTime += cmd.duration;
 
-                    startGame = new game_cmd();
-                    startGame.cam = cam;
-                    startGame.entity = affect;
-                    startGame.to_tile = from_tile;
-                    startGame.cmd = game_cmd.cmd_type.look;
-                    startGame.start = startTime;
-                    startGame.duration = affect.custom.get_seconds_to_turn();
-                    queue.Add(startGame);
-                    startTime += startGame.duration;
+                    cmd = new game_cmd();
+                    cmd.cam = cam;
+                    cmd.entity = affect;
+                    cmd.to_tile = from_tile;
+                    cmd.cmd = game_cmd.cmd_type.look;
+                    cmd.start = startTime;
+                    cmd.duration = affect.custom.get_seconds_to_turn();
+                    queue.Add(cmd);
+                    startTime += cmd.duration;
                 } else {
                     bool local_player_hero = false;
                     if (affect.hero) {
@@ -3044,16 +3044,16 @@ public class game_level : MonoBehaviour {
                         }
                     }
 
-                    startGame = new game_cmd();
-                    startGame.local_player_hero = local_player_hero;
-                    startGame.cam = cam;
-                    startGame.entity = affect;
-                    startGame.to_tile = from_tile;
-                    startGame.cmd = game_cmd.cmd_type.die;
-                    startGame.start = startTime;
-                    startGame.duration = affect.custom.get_scconds_of_kill();
-                    queue.Add(startGame);
-                    startTime += startGame.duration;
+                    cmd = new game_cmd();
+                    cmd.local_player_hero = local_player_hero;
+                    cmd.cam = cam;
+                    cmd.entity = affect;
+                    cmd.to_tile = from_tile;
+                    cmd.cmd = game_cmd.cmd_type.die;
+                    cmd.start = startTime;
+                    cmd.duration = affect.custom.get_scconds_of_kill();
+                    queue.Add(cmd);
+                    startTime += cmd.duration;
 
                     // Loot is given only when the attacker's side is an enemy of the victim. Story
                     // replays skip items already collected, the same as for pickups.
@@ -3068,18 +3068,18 @@ public class game_level : MonoBehaviour {
                                 if (local_view) {
                                     vars.queue_push("get_product", "entity_kill", null, product.product_id.ToString(), level_id.ToString(), affect.entity_id.ToString(), null, null, null);
                                 }
-                                startGame = new game_cmd();
-                                startGame.cam = cam;
-                                startGame.entity = affect;
-                                startGame.to_tile = affect.tile;
-                                startGame.cmd = game_cmd.cmd_type.entity_consume;
-                                startGame.product_value_object = Instantiate(product_value_prefab);
-                                startGame.product_value_object.transform.SetParent(level_canvas.transform, false);
-                                startGame.product_value_object.SetActive(false);
-                                startGame.consume_local_player = local_view;
-                                startGame.start = startTime;
-                                startGame.duration = 0.1f;
-                                queue.Add(startGame);
+                                cmd = new game_cmd();
+                                cmd.cam = cam;
+                                cmd.entity = affect;
+                                cmd.to_tile = affect.tile;
+                                cmd.cmd = game_cmd.cmd_type.entity_consume;
+                                cmd.product_value_object = Instantiate(product_value_prefab);
+                                cmd.product_value_object.transform.SetParent(level_canvas.transform, false);
+                                cmd.product_value_object.SetActive(false);
+                                cmd.consume_local_player = local_view;
+                                cmd.start = startTime;
+                                cmd.duration = 0.1f;
+                                queue.Add(cmd);
                             }
                         }
                     }
@@ -3089,15 +3089,15 @@ public class game_level : MonoBehaviour {
                         affect.tile.tile_entity = null;
                     }
                     affect.tile = null;
-                    startGame = new game_cmd();
-                    startGame.cam = cam;
-                    startGame.entity = affect;
-                    startGame.to_tile = from_tile;
-                    startGame.cmd = game_cmd.cmd_type.fadeOut;
-                    startGame.start = startTime;
-                    startGame.duration = affect.custom.get_scconds_of_fade();
-                    queue.Add(startGame);
-                    startTime += startGame.duration;
+                    cmd = new game_cmd();
+                    cmd.cam = cam;
+                    cmd.entity = affect;
+                    cmd.to_tile = from_tile;
+                    cmd.cmd = game_cmd.cmd_type.fadeOut;
+                    cmd.start = startTime;
+                    cmd.duration = affect.custom.get_scconds_of_fade();
+                    queue.Add(cmd);
+                    startTime += cmd.duration;
                 }
             }
         }
