@@ -2151,7 +2151,7 @@ public class game_level : MonoBehaviour {
         if (json.ContainsKey("level_rounds_limit")) level_rounds_limit = (int) json.GetNumber("level_rounds_limit");
         if (json.ContainsKey("level_turns_per_round")) level_turns_per_round = (int) json.GetNumber("level_turns_per_round");
         if (json.ContainsKey("level_civilian_safe_rounds")) level_civilian_safe_rounds = (int) json.GetNumber("level_civilian_safe_rounds");
-        if (json.ContainsKey("level_rounds_order")) level_rounds_order = (string) json.GetString("level_rounds_order");
+        if (json.ContainsKey("level_rounds_order")) level_rounds_order = json.GetString("level_rounds_order");
 
         if (json.ContainsKey("level_seconds_per_level")) level_seconds_per_level = (int) json.GetNumber("level_seconds_per_level");
         if (json.ContainsKey("level_seconds_per_round")) level_seconds_per_round = (int) json.GetNumber("level_seconds_per_round");
@@ -2425,7 +2425,6 @@ public class game_level : MonoBehaviour {
                     var atile = get_tile(ax, ay);
                     if (atile) aentity = atile.tile_entity;
 
-                    game_entity aentity2 = null;
                     ax = (int) json_action.GetNumber("x2");
                     ay = (int) json_action.GetNumber("y2");
                     var atile2 = get_tile(ax, ay);
@@ -2456,7 +2455,6 @@ public class game_level : MonoBehaviour {
                     var atile5 = get_tile(ax5, ay5);
                     if (atile5) aentity5 = atile5.tile_entity;
 
-                    game_entity aentity6 = null;
                     ax5 = (int) json_action.GetNumber("x2");
                     ay5 = (int) json_action.GetNumber("y2");
                     var atile6 = get_tile(ax5, ay5);
@@ -2558,7 +2556,7 @@ public class game_level : MonoBehaviour {
             pickup_instance.pickup_id = (int) json_tile.GetNumber("pickup_id");
         }
         if (json_tile.ContainsKey("pickup_mode")) {
-            pickup_instance.pickup_mode = (string) json_tile.GetString("pickup_mode");
+            pickup_instance.pickup_mode = json_tile.GetString("pickup_mode");
         }
         if (json_tile.ContainsKey("pickup_force_min")) {
             pickup_instance.pickup_force_min = (int) json_tile.GetNumber("pickup_force_min");
@@ -2677,7 +2675,7 @@ public class game_level : MonoBehaviour {
                 entity_instance.entity_id = (int) json_tile.GetNumber("entity_id");
             }
             if (json_tile.ContainsKey("entity_value_product")) {
-                entity_instance.entity_value_product = (JSONObject) json_tile.GetObject("entity_value_product");
+                entity_instance.entity_value_product = json_tile.GetObject("entity_value_product");
             }
             if (json_tile.ContainsKey("entity_health")) {
                 entity_instance.entity_health = (int) json_tile.GetNumber("entity_health");
@@ -2689,10 +2687,10 @@ public class game_level : MonoBehaviour {
                 entity_instance.entity_move_range = (int) json_tile.GetNumber("entity_move_range");
             }
             if (json_tile.ContainsKey("entity_weapon_type")) {
-                entity_instance.entity_weapon_type = (string) json_tile.GetString("entity_weapon_type");
+                entity_instance.entity_weapon_type = json_tile.GetString("entity_weapon_type");
             }
             if (json_tile.ContainsKey("entity_weapon_mode")) {
-                entity_instance.entity_weapon_mode = (string) json_tile.GetString("entity_weapon_mode");
+                entity_instance.entity_weapon_mode = json_tile.GetString("entity_weapon_mode");
             }
             if (json_tile.ContainsKey("entity_weapon_range_min")) {
                 entity_instance.entity_weapon_range_min = (int) json_tile.GetNumber("entity_weapon_range_min");
@@ -2738,7 +2736,7 @@ public class game_level : MonoBehaviour {
         }
 
         if (json_tile.ContainsKey("entity_behavior_type")) {
-            entity_instance.entity_behavior_type = (string) json_tile.GetString("entity_behavior_type");
+            entity_instance.entity_behavior_type = json_tile.GetString("entity_behavior_type");
         }
         if (json_tile.ContainsKey("entity_behavior_x")) {
             entity_instance.entity_behavior_x = (int) json_tile.GetNumber("entity_behavior_x");
@@ -2941,7 +2939,6 @@ public class game_level : MonoBehaviour {
     }
 
     public void play_weapon(int weapon_idx, decimal force_pre, int from_x, int from_y, string mode, int explode_radius, int force_min, int force_max, game_entity playentity, game_player player, float startTime) {
-        float startDelayTime = startTime;
         game_cmd cmd;
 
         game_tile from_tile = get_tile(from_x, from_y);
@@ -2970,7 +2967,7 @@ public class game_level : MonoBehaviour {
             }
         }
 
-        float start_time_affected = startDelayTime;
+        float start_time_affected = startTime;
 
         foreach (game_entity affect in affects) {
             startTime = start_time_affected;
@@ -3872,7 +3869,7 @@ public class game_level : MonoBehaviour {
         booster_unselect(false);
         play_booster(booster, tile);
         if (is_local_player()) {
-            app.audioManager.play_command((int) level_id);
+            app.audioManager.play_command(level_id);
         }
         return true;
     }
