@@ -2114,7 +2114,7 @@ public class game_level : MonoBehaviour {
                     var opp_tile = (game_tile) o["tile"];
                     // The angle is converted from degrees to radians (0.0174533 = pi/180) before
                     // it is passed to the material.
-                    var angle = 0.017453292f * (float) o["angle"];
+                    var angle = Mathf.Deg2Rad * (float) o["angle"];
                     stitch_mat.SetFloat("_RotationDegrees", angle);
                     Graphics.Blit(opp_tile.ground.texOverlap, rt_temp, stitch_mat);
                 }
