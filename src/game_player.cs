@@ -506,10 +506,10 @@ public class game_player
 	{
 		// All three clocks restart at the current time, so time spent in the story is not charged.
 		// clock_level_time_sub is kept.
-		float dt = Time.realtimeSinceStartup;
-		this.level_start = dt;
-		this.round_start = dt;
-		this.turn_start = dt;
+		float now = Time.realtimeSinceStartup;
+		this.level_start = now;
+		this.round_start = now;
+		this.turn_start = now;
 	}//end update_clocks_after_story
 
 
