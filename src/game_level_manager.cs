@@ -95,11 +95,6 @@ public class game_level_manager : MonoBehaviour {
 
 		foreach (Hashtable row in items) {
 
-			string _campaign_level = row.ContainsKey("campaign_level") ? row["campaign_level"].ToString() : "0";
-			int level_number = 0;
-
-			Int32.TryParse(_campaign_level, out level_number);
-
 			string startdate = row.ContainsKey("startdate") ? row["startdate"].ToString() : "";
 			string enddate = row.ContainsKey("enddate") ? row["enddate"].ToString() : "";
 
