@@ -368,15 +368,15 @@ public class game_spin_the_wheel : MonoBehaviour
         if(string.IsNullOrEmpty(win_product_id)) yield break;
 
         int order = 0;
-        int a = 0;
+        int slice_no = 0;
 
         // order is the 1-based position of the winning slice. It stays 0 if the product is not on
-        // the wheel; a is at least 1 whenever slices is not empty.
+        // the wheel; slice_no is at least 1 whenever slices is not empty.
         foreach (game_spin_the_wheel_item slice in slices)
         {
-            a++;
+            slice_no++;
             if (slice.product.product_code != win_product_id) continue;
-            order = a;
+            order = slice_no;
             break;
         }
 
