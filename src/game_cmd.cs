@@ -341,11 +341,11 @@ public class game_cmd
                 this.entity.transform.localPosition = Vector3.Lerp(this.pos_start, this.pos_end, pre );
                 // The turn uses its own duration, not the move duration. Example: a 0.2 s turn on
                 // a 1 s move finishes facing at 20% of the walk.
-                float x = Mathf.Clamp((t - this.start) / turn_duration, 0, 1);
-                turn_transform.rotation = Quaternion.Lerp(Quaternion.LookRotation(this.turn_start), Quaternion.LookRotation(this.turn_end), x);
+                float turn_fraction = Mathf.Clamp((t - this.start) / turn_duration, 0, 1);
+                turn_transform.rotation = Quaternion.Lerp(Quaternion.LookRotation(this.turn_start), Quaternion.LookRotation(this.turn_end), turn_fraction);
 
-                float x2 = Mathf.Clamp((t - this.start) / look_duration, 0, 1);
-                look_transform.rotation = Quaternion.Lerp(Quaternion.LookRotation(this.look_start), Quaternion.LookRotation(this.look_end), x2);
+                float look_fraction = Mathf.Clamp((t - this.start) / look_duration, 0, 1);
+                look_transform.rotation = Quaternion.Lerp(Quaternion.LookRotation(this.look_start), Quaternion.LookRotation(this.look_end), look_fraction);
 
 
                 break;
