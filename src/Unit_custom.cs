@@ -125,16 +125,16 @@ public class unit_custom : MonoBehaviour
     {
         init();
 
-        List<string> keys = new List<string>();
+        List<string> vals = new List<string>();
 
         foreach (string key in get_keys())
         {
             string val = get_prop(key);
             // A key with an empty value keeps its place, so set_props_string maps each value back.
-            keys.Add(val);
+            vals.Add(val);
         }
 
-        return string.Join("_", keys.ToArray());
+        return string.Join("_", vals.ToArray());
     }
 
 
