@@ -105,8 +105,7 @@ public class game_bundle : MonoBehaviour {
 		}
 
 		app.ui.loader.trace("get_bundle_text 4");
-		string file_data = LocalBundle.text;
-		return file_data;
+		return LocalBundle.text;
 	}
 
 	public void switch_test_bundle(bool testing)
