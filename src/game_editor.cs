@@ -139,8 +139,8 @@ public class game_editor : MonoBehaviour
         {
             if (selected_unit.weapon)
             {
-                float time2 = Time.timeSinceLevelLoad - this.button_weapon_start;
-                Debug.Log(selected_unit.weapon.name +" , org: " +selected_unit.get_seconds_of_weapon_use().ToString() + " , change to: " + time2.ToString() + "\n");
+                float elapsed = Time.timeSinceLevelLoad - this.button_weapon_start;
+                Debug.Log(selected_unit.weapon.name +" , org: " +selected_unit.get_seconds_of_weapon_use().ToString() + " , change to: " + elapsed.ToString() + "\n");
             }
             return;
         }
@@ -259,10 +259,10 @@ public class game_editor : MonoBehaviour
     void Update()
     {
 
-        float __y = rotate_speed;
+        float y_speed = rotate_speed;
         if (auto_rotate == false)
         {
-            __y = 0;
+            y_speed = 0;
         }
 
 
@@ -287,14 +287,14 @@ public class game_editor : MonoBehaviour
         {
             // Dragging overrides auto-rotate. Example: 4 px left at speed 20 rotates 400 ×
             // deltaTime degrees.
-            __y = (this.input_x - Input.mousePosition.x ) * this.rotate_speed  * 5;
+            y_speed = (this.input_x - Input.mousePosition.x ) * this.rotate_speed  * 5;
             input_x = Input.mousePosition.x;
         }
      
 
 
 
-        this.units_container.Rotate(Vector3.up * Time.deltaTime * __y);
+        this.units_container.Rotate(Vector3.up * Time.deltaTime * y_speed);
     }
     /// <summary>
     /// Errors are reported; success shows nothing.
@@ -350,13 +350,13 @@ public class game_editor : MonoBehaviour
         {
             // obj_weapon is "none" only while the props string is read, so the skin file name
             // leaves out the weapon. It is restored before rendering.
-            string weapLevel = this.selected_unit.get_prop("obj_weapon");
+            string weapon_value = this.selected_unit.get_prop("obj_weapon");
             this.selected_unit.set_prop("obj_weapon","none");
 
             string filenameSkin = this.selected_unit.gameObject.name + "_" + selected_unit.get_props_string();
 
 
-            this.selected_unit.set_prop("obj_weapon", weapLevel);
+            this.selected_unit.set_prop("obj_weapon", weapon_value);
             form.AddBinaryData("skin", app.screenshot.entity_skin(filenameSkin, 256), filenameSkin + ".png", "text/plain");
         }
       
