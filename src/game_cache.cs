@@ -143,11 +143,11 @@ public class game_cache : MonoBehaviour
 		// container.
 		if(www.isNetworkError || www.isHttpError)
 		{
-			game_cache_file ecahed_file = new game_cache_file();
-			ecahed_file.url = url;
-			ecahed_file.set_error(www.error);
+			game_cache_file error_file = new game_cache_file();
+			error_file.url = url;
+			error_file.set_error(www.error);
 			
-			if(callback!=null) callback(ecahed_file);
+			if(callback!=null) callback(error_file);
 			yield break;
 		}
 		
@@ -163,7 +163,7 @@ public class game_cache : MonoBehaviour
 
 		currentCacheSize += file.size;
 
-		Debug.Log(("new cache:"+url));
+		Debug.Log("new cache:"+url);
 
 		save();
 		remove();
