@@ -271,7 +271,7 @@ public class game_product_item : MonoBehaviour
 		case "iap":
 			buy_text.text			= app.iap.GetPriceFromCode (product.cost_code);
 			break;
-		};
+		}
 	}
 	public void button_buy()
 	{

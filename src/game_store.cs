@@ -83,9 +83,9 @@ public class game_store : MonoBehaviour
             copy_item.SetActive(true);
             // false keeps the template's local layout values instead of its world position.
             copy_item.transform.SetParent(items_container, false);
-            game_product_item material = copy_item.GetComponent<game_product_item>();
-            material.set_product(p);
-            items.Add(material);
+            game_product_item product_item = copy_item.GetComponent<game_product_item>();
+            product_item.set_product(p);
+            items.Add(product_item);
 
             if (scroll_to_product_id == p.product_id)
                 scroll_to_index = ++item_creation_count;
@@ -201,7 +201,7 @@ public class game_store : MonoBehaviour
 		{
 			string code = item["code"].ToString();
 			// Categories with an empty code get no tab and cannot be the default.
-			if (string.IsNullOrEmpty(code)) continue;;
+			if (string.IsNullOrEmpty(code)) continue;
 			if (category_have_active_items(code) == false) continue;
 			if (string.IsNullOrEmpty(category_code)) category_code = code;
 			
