@@ -83,7 +83,7 @@ public class game_daily_bouns_item : MonoBehaviour
     {
         float time = 0.4f;
         float start = Time.timeSinceLevelLoad;
-        float end = (float)(start + time);
+        float end = start + time;
 
         float from = product_image_container.alpha;
         float to = this.show_image == true ? 1 : 0;

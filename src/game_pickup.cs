@@ -122,8 +122,7 @@ public class game_pickup : MonoBehaviour
             elevate_y = 0;
             return;
         }
-        var pow = elevate_curve.Evaluate(pre);
-        elevate_y = pow * elevate_height;
+        elevate_y = elevate_curve.Evaluate(pre) * elevate_height;
     }
 
     public void Take(float delay = 0)

@@ -316,7 +316,7 @@ public class game_tile : MonoBehaviour
 		{
 			// Alpha swings 0..1 with a 0.95 s period: 1 when Time.time is a multiple of 0.95, 0
 			// halfway between. Global time keeps all blinking tiles in phase.
-			float alpha = Mathf.Cos((Time.time) / duration * 2 * Mathf.PI) * 0.5f + 0.5f;
+			float alpha = Mathf.Cos(Time.time / duration * 2 * Mathf.PI) * 0.5f + 0.5f;
             rend.material.color = new Color(1, 1, 1, alpha);
 			yield return 0;
 		}
