@@ -53,10 +53,10 @@ public class game_ui_chat : MonoBehaviour {
 
 		List<string> array = new List<string>();
 		array.Add(str);
-		int nn = all.Length;
+		int count = all.Length;
 		int max = 10;
-		if (nn >= max) nn = max;
-		for (int i=0; i<nn; i++) array.Add(all[i]);
+		if (count >= max) count = max;
+		for (int i=0; i<count; i++) array.Add(all[i]);
 		vars.chat(String.Join("<message>", array.ToArray()));
 	}
 	
