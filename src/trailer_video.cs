@@ -55,18 +55,18 @@ public class trailer_video : MonoBehaviour
 	
 	    while (true)
 	    {
-	        Int32 p = 0;
+	        Int32 prepared = 0;
 
 	        foreach (var video in videos)
 	        {
 	            if (video.player.isPrepared)
 	            {
-	                p++;
+	                prepared++;
 	            }
 	        }
 	
 	        // An empty list passes at once, since 0 >= 0.
-	        if (p >= videos.Length)
+	        if (prepared >= videos.Length)
 	        {
 	            break;
 	        }
