@@ -19,7 +19,7 @@ public class game_ui_friends_item : MonoBehaviour {
 	void image_loaded(game_cache_file file) {
 		// A failed load keeps the current picture.
 		if (file.error()) return;
-		user_image.texture = (Texture)file.texture();
+		user_image.texture = file.texture();
 	}
 
 	public void set_image(string url) {
