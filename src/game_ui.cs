@@ -183,7 +183,7 @@ public class game_ui : MonoBehaviour {
 	public void set_left_user_image_done(game_cache_file file) {
 		// A failed load keeps the previous texture.
 		if (file.error()) return;
-		profile_player_image.texture = (Texture) file.texture();
+		profile_player_image.texture = file.texture();
 	}
 
 	/// <summary>
@@ -207,7 +207,7 @@ public class game_ui : MonoBehaviour {
 		if (file.error()) return;
 		// A loaded image shows the opponent profile even if no name was set.
 		profile_enemy.SetActive(true);
-		profile_enemy_image.texture = (Texture) file.texture();
+		profile_enemy_image.texture = file.texture();
 	}
 
 	public void set_right_user_image(Texture tex) {

@@ -122,6 +122,6 @@ public class game_ui_matching : MonoBehaviour {
 
 	void image_loaded(game_cache_file file) {
 		if (file.error()) return;
-		user_image.texture = (Texture)file.texture();
+		user_image.texture = file.texture();
 	}
 }
